@@ -1,5 +1,4 @@
 using Tortabex.FileSystem.Repository.Logic;
-using Tortabex.FileSystem.Repository.Storage;
 using Tortabex.FileSystem.Repository.Streams;
 using System;
 using System.Collections.Generic;
