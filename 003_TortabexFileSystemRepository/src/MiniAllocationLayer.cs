@@ -285,8 +285,8 @@ namespace Tortabex.FileSystem.Repository
 
         void Utils_ClearData(ulong id, int offset = 0, int count = int.MaxValue)
         {
-            Data.Position = MapBlockPosition(id);
-            // Writes from the zero buffer, but always at the start of the block. The count is
+            Data.Position = MapBlockPosition(id) + offset;
+            // Writes from the zero buffer, from offset inside the block. The count is
             // capped so it never goes past the buffer.
             Data.Write(clearBlockBuffer, offset, Math.Min(count, clearBlockBuffer.Length - offset));
             return;

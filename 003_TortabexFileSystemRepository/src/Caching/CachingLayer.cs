@@ -97,7 +97,8 @@ namespace Tortabex.FileSystem.Repository.Caching
     				// the slot invalid, so the next access reads the block again.
     				if (r != item.Value.Length)
     				{
-    					// error or stream too small
+    					// error or stream too small: only the bytes up to the end are copied
+    					r = Math.Max(0, Math.Min(count, r - (int) blockOffset));
     					Buffer.BlockCopy(item.Value, (int) blockOffset, buffer, offset, r);
     					item.valid = false;
     					return r;
@@ -116,9 +117,9 @@ namespace Tortabex.FileSystem.Repository.Caching
     		}
 	        else
 	        {
-				// count / BlockSize + 1 blocks from the base block cover the span: offset 8, count
-				// 100 and BlockSize 64 give 2 blocks, bytes 200 to 299.
-				InvalidateRange(baseBlockId, (ulong) (count / BlockSize + 1));
+				// (blockOffset + count - 1) / BlockSize + 1 blocks from the base block cover the span:
+				// offset 8, count 100 and BlockSize 64 give 2 blocks, bytes 200 to 299.
+				InvalidateRange(baseBlockId, (ulong) ((blockOffset + count - 1) / BlockSize + 1));
 		        DataStream.Position = (long) baseBlockId * BlockSize + blockOffset;
 		        return DataStream.Read(buffer, offset, count);
 	        }
@@ -146,8 +147,11 @@ namespace Tortabex.FileSystem.Repository.Caching
 
 					item.key = baseBlockId;
     				
-    				// Only count bytes are filled in; the rest of the slot keeps earlier contents
-    				// and is written back as a whole block when flushed.
+    				// The block is loaded first (zeros past the end of the stream), so the whole
+    				// block written back when flushed keeps the bytes around the count written.
+    				DataStream.Position = (long) baseBlockId * BlockSize;
+    				int r = DataStream.Read(item.Value, 0, item.Value.Length);
+    				Array.Clear(item.Value, r, item.Value.Length - r);
     				Buffer.BlockCopy(buffer, offset, item.Value, (int) blockOffset, count);
     				item.modified = true;
     				item.valid = true;
@@ -155,7 +159,7 @@ namespace Tortabex.FileSystem.Repository.Caching
     		}
 			else
 			{
-				InvalidateRange(baseBlockId, (ulong) (count / BlockSize + 1));
+				InvalidateRange(baseBlockId, (ulong) ((blockOffset + count - 1) / BlockSize + 1));
 				DataStream.Position = (long) baseBlockId  * BlockSize + blockOffset;
 				DataStream.Write(buffer, offset, count);
 			}

@@ -518,9 +518,9 @@ namespace Tortabex.FileSystem.Repository.Streams
             ulong id;
             if (newLength > EmbeddedDataCount)
             {
-                // Example: with 4000 embedded bytes, a length of 9000 gives (5000 / 4000) + 1 = 2
+                // Example: with 4000 embedded bytes, a length of 9000 gives (5000 / 4096) + 1 = 2
                 // data blocks.
-                datablockcount = ((newLength - EmbeddedDataCount) / EmbeddedDataCount) + 1;
+                datablockcount = ((newLength - EmbeddedDataCount) / BlockSize) + 1;
             }
             // si on doit augmenter, on rajoute des block
             if (datablockcount > DataBlockCount)
