@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Tortabex.Data.Common;
-using Tortabex.FileSystem.Abstract;
 
 namespace Tortabex.Data.Models
 {

@@ -1,7 +1,6 @@
 using System.IO;
 
 using Tortabex.Data.Kernel;
-using Tortabex.Data.Kernel.Transaction;
 
 namespace Tortabex.Data.Models.Storage
 {
