@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Tortabex.FileSystem.Abstract;
 using Tortabex.FileSystem;
 using Tortabex.Data.DataFormatProviders;
 

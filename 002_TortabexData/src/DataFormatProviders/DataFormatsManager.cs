@@ -5,11 +5,7 @@ using System.IO;
 
 using Tortabex.FileSystem;
 using Tortabex.Data.Kernel;
-using Tortabex.Data.Kernel.Transaction;
 using Tortabex.Data.Models;
-using Tortabex.Data.Kernel.Querying;
-using Tortabex.Data.Kernel.Indexing;
-using Tortabex.Data.Kernel.Exceptions;
 using Tortabex.Data.Common.Exceptions;
 using Tortabex.Data.Implementation.Handles;
 

@@ -253,7 +253,7 @@ namespace Tortabex.Data.Implementation
                         objectHeaderBlock = 4,
                         objectPageSize = 64,
 
-                        stringEncoding = (byte)DataStringEncoding.UTF16,
+                        stringEncoding = (byte)DataStringEncoding.Unicode,
                         reservedBytes = HeaderReservedBytes,
                         primaryRootNode = ulong.MaxValue
                     };

@@ -174,9 +174,9 @@ namespace Tortabex.Data.Implementation
 					}
 					else
 					{
-						// CreateStream fills datachain by ref, so the node's blob chain is set
+						// CreateStream fills datachain as an out argument, so the node's blob chain is set
 						// only after the call returns the new id.
-						blobStream = KernelField.Handle.BlobStream = KernelDatabase.Disk.CreateStream(ref datachain, true);
+						blobStream = KernelField.Handle.BlobStream = KernelDatabase.Disk.CreateStream(out datachain, true);
 						Nodes.Node_SetBlobChain(NodeId, datachain);
 						Database.SafeStateHit();
 					}

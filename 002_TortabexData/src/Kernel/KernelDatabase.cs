@@ -3,7 +3,6 @@ namespace Tortabex.Data.Kernel
    using System;
    using System.IO;
 
-   using Tortabex.Data.Common.RadixTree;
    using Tortabex.FileSystem.Repository.Logic;
 
    /// <summary>

@@ -126,9 +126,9 @@ namespace Tortabex.Data.Kernel
 
 			// Round 128 bytes up to whole blocks, e.g. with 48-byte blocks 128/48 = 2 rem 32, so 3
 			// blocks; with 64-byte blocks exactly 2.
-			this.DefaultBlocksAllocationCount = (128 % this.Blocks.BlockSize == 0)
+			this.DefaultBlocksAllocationCount = (ulong)((128 % this.Blocks.BlockSize == 0)
 				? 128 / this.Blocks.BlockSize
-				: 128 / this.Blocks.BlockSize + 1;
+				: 128 / this.Blocks.BlockSize + 1);
 		}
 
 		#endregion

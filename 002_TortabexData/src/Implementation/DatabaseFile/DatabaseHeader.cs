@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using Tortabex.FileSystem.Exceptions;
 
 namespace Tortabex.Data.Implementation.DatabaseFile
 {

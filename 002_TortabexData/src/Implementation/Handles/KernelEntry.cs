@@ -1,5 +1,4 @@
 using Tortabex.Data.Common;
-using Tortabex.FileSystem.Abstract;
 using Tortabex.Data.Kernel;
 
 namespace Tortabex.Data.Implementation.Handles

@@ -1,5 +1,4 @@
 using Tortabex.Data.Common;
-using Tortabex.FileSystem.Abstract;
 using Tortabex.FileSystem.Repository.Streams;
 using Tortabex.Data.Kernel;
 

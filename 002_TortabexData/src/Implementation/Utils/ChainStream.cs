@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Tortabex.FileSystem.Abstract;
 using Tortabex.Data.Implementation.Handles;
 using Tortabex.Data.Kernel;
 
