@@ -1544,6 +1544,7 @@ namespace Tortabex.Data.Kernel
 				NodesCacheItem parent = this.Cache_GetNode(parentId);
 				ulong current = parent.firstChild;
 				NodesCacheItem currentData = null;
+				ulong requestedIndex = index;
 
 				// Stops at the end of the list; if it is reached before index reaches 0 the index
 				// was out of range.
@@ -1556,7 +1557,7 @@ namespace Tortabex.Data.Kernel
 				}
 
 				if (current == 0)
-					throw new ArgumentOutOfRangeException("index : " + index);
+					throw new ArgumentOutOfRangeException("index : " + requestedIndex);
 
 				return current;
 			}
