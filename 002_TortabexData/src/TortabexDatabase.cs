@@ -50,6 +50,7 @@ namespace Tortabex.Data
             // The file stream is kept open by the returned database.
             IDatabase tr = Load(file, false, cacheDirectory);
             ((Implementation.Database)tr).LastCommitFile = fileName;
+            ((Implementation.Database)tr).OwnsSourceStream = true;
             return tr;
         }
         /// <summary>
@@ -83,6 +84,7 @@ namespace Tortabex.Data
             IDatabase tr =  Load(file, readOnly, cacheDirectory);
             
             ((Implementation.Database)tr).LastCommitFile = fileName;
+            ((Implementation.Database)tr).OwnsSourceStream = true;
             return tr;
         }
         /// <summary>

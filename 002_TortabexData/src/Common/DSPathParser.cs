@@ -189,14 +189,13 @@ namespace Tortabex.Data.Common
         public static string ExtractParentPath(string path)
         {
             // Cuts at the last separator (':', '/' or '\'), e.g. "a/b:p" gives "a/b". A path with
-            // no separator after its first character comes back unchanged, and index 0 is never
-            // tested, so "/a" also stays "/a".
+            // no separator gives "", the root.
             if (string.IsNullOrEmpty(path))
                 return null;
 
             int i = path.Length;
 
-            for (; i > 1; i--)
+            for (; i > 0; i--)
             {
                 if (generalPathSeparatorString.IndexOf(path[i - 1]) > -1)
                 {
@@ -368,8 +367,8 @@ namespace Tortabex.Data.Common
         }
 
         /// <summary>
-        /// Joins items with ':' after a property and '/' otherwise, so the separator reflects the
-        /// element before it.
+        /// Joins items with ':' before a property and '/' otherwise, so the separator reflects the
+        /// element after it.
         /// </summary>
         public static string BuildPathString(DSPathItem[] items)
         {
@@ -378,7 +377,7 @@ namespace Tortabex.Data.Common
             {
                 rstr += items[i].Name;
                 if (i + 1 < items.Length)
-                    rstr += items[i].IsProperty ? databasePropertyNameSeparator : databasePathSeparator[0];
+                    rstr += items[i + 1].IsProperty ? databasePropertyNameSeparator : databasePathSeparator[0];
             }
             return rstr;
         }
@@ -461,7 +460,7 @@ namespace Tortabex.Data.Common
         /// <param name="name">Nom à vérifier</param>
         public static bool IsValidNamePath(string name)
         {
-            return StringHelper.IndexOf(name, DatabaseNameInvalidChar) < 0;
+            return StringHelper.IndexOf(name, DatabaseNameInvalidCharChar) < 0;
         }
 
         /// <summary>

@@ -96,6 +96,11 @@ namespace Tortabex.Data.Implementation
             private set;
         }
         private bool storedInTemp = false;
+        /// <summary>
+        /// True when the source stream was opened by this library (a file), so moving to the
+        /// temporary stream closes it; a caller's stream is left open.
+        /// </summary>
+        internal bool OwnsSourceStream = false;
 
         private DedicatedThreadPool SignalingThread
         {
@@ -562,11 +567,14 @@ namespace Tortabex.Data.Implementation
                 {
                     case NodeType.NormalNode:
                         break;
-                    case NodeType.AlternativeRoot:
                     case NodeType.IndexedNode:
+                        // An indexed entry sits in the indexed list, itself in the entry's ""
+                        // node: one more level than an alternative root.
+                        parentN = KernelDatabase.Objects_Nodes.Node_GetParent(parentN);
+                        goto case NodeType.AlternativeRoot;
+                    case NodeType.AlternativeRoot:
                         // Alternative-root and indexed nodes are containers between an entry and
-                        // its children, so the walk goes up one more level to reach the owning
-                        // entry.
+                        // its children, so the walk goes up to reach the owning entry.
                         parentN = KernelDatabase.Objects_Nodes.Node_GetParent(parentN);
                         break;
                     default:
@@ -701,7 +709,7 @@ namespace Tortabex.Data.Implementation
                 lock (SyncRoot)
                 {
                     CheckClosed();
-                    return new DateTime(Header.creationDate);
+                    return DateTime.FromBinary(Header.creationDate);
                 }
             }
         }
@@ -717,7 +725,7 @@ namespace Tortabex.Data.Implementation
                 {
                     CheckClosed();
                     // 0 means the file was never saved.
-                    return Header.lastSaveDate > 0 ? new DateTime(Header.lastSaveDate) : DateTime.MinValue;
+                    return Header.lastSaveDate != 0 ? DateTime.FromBinary(Header.lastSaveDate) : DateTime.MinValue;
                 }
             }
         }
@@ -808,7 +816,7 @@ namespace Tortabex.Data.Implementation
                 if (!storedInTemp)
                 {
                     TemporaryStream newStream = TemporaryStream.Create(this.CacheDirectory);
-                    KernelDatabase.Disk.MoveTo(newStream, true);
+                    KernelDatabase.Disk.MoveTo(newStream, OwnsSourceStream);
 
                     this.CurrentStream = newStream;
                     storedInTemp = true;

@@ -301,7 +301,7 @@ namespace Tortabex.Data.Implementation.Utils
                 UInt64 count = ((UInt64)(value + 8) / Manager.AddresseableBlockSpace + 1);
 
                 // Change the count of blocks
-                Manager.Chain_AdjustCount(Chain.ChainId, count, (UInt16)((long)(count * Manager.AddresseableBlockSpace) - this.Length));
+                Manager.Chain_AdjustCount(Chain.ChainId, count, (UInt16)((long)(count * Manager.AddresseableBlockSpace) - (value + 8)));
 
                 // The cached length is updated and written back only after the blocks have been
                 // adjusted.
