@@ -89,5 +89,129 @@ namespace Tortabex.Tests
             Assert.Throws<ReadOnlyException>(() => db.Flush());
             db.Close();
         }
+
+        [Fact]
+        public void IsValidFileAndStream()
+        {
+            Exception reason;
+            Assert.True(TortabexDatabase.IsValidFile(Committed(), out reason));
+            Assert.Null(reason);
+            Assert.False(TortabexDatabase.IsValidStream(new MemoryStream(new byte[2048]), out reason));
+            Assert.IsType<InvalidDataException>(reason);
+            Assert.False(TortabexDatabase.IsValidStream(new MemoryStream(new byte[4]), out reason));
+            Assert.Contains("court", reason.Message);
+        }
+
+        [Fact]
+        public void Tree()
+        {
+            IDatabase db = TortabexDatabase.Create(Path.GetTempPath());
+            IEntry root = db.RootKey, e = root.Child("e");
+            IEntry c = e.Child("c/d"), p = e.Property("p"), i0 = e.IndexedNodeAdd(), i1 = e.IndexedNodeInsert(0);
+            IEntry found;
+            Assert.True(e.ChildExists("c") && e.TryGetChild("c/d", out found) && found.Equals(c));
+            Assert.False(e.TryGetChild("zz", out found));
+            Assert.Equal(new[] { 1, 1, 2 }, new[] { e.ChildCount, e.PropertyCount, e.IndexedNodeCount });
+            Assert.True(e.IndexedNode(1).Equals(i0) && p.IsProperty && i0.IsIndexed);
+            Assert.True(i0.Parent.Equals(e) && p.Parent.Equals(e) && c.Parent.Parent.Equals(e));
+            Assert.Equal("/e/c/d", c.FullPath);
+            Assert.Equal("/e:p", p.FullPath);
+            Assert.Equal("/c/d", c.FullPathFrom(e, false));
+            Assert.True(c.IsChildOf(e) && !e.IsChildOf(c));
+            e["f"].Value = "v";
+            e["g"].Value = "w";
+            Assert.Throws<DuplicateKeyNameException>(() => e["f"].Name = "g");
+            e["f"].Name = "h";
+            Assert.Equal("v", e["h"].Value);
+            Assert.Throws<DuplicateKeyNameException>(() => e.Child("x").Name = "c");
+            c.Parent.Name = "c2";
+            Assert.Equal("/e/c2/d", c.FullPath);
+            c.Parent.Delete();
+            Assert.Throws<ObjectDisposedException>(() => c.Child("z"));
+            Assert.False(e.ChildExists("c2"));
+            e.ClearFields();
+            e.ClearIndexedNodes();
+            e.ClearProperties();
+            Assert.Equal(new[] { 1, 0, 0, 1 }, new[] { e.FieldCount, e.IndexedNodeCount, e.PropertyCount, e.ChildCount });
+            e.ClearAll();
+            Assert.Equal(0, e.ChildCount);
+            db.Close();
+        }
+
+        static void RoundTrip<T>(IEntry e, T value)
+        {
+            e[typeof(T).Name].setValue(value);
+            Assert.Equal(value, e[typeof(T).Name].getValue<T>());
+        }
+
+        [Fact]
+        public void TypedValues()
+        {
+            IDatabase db = TortabexDatabase.Create(Path.GetTempPath());
+            IEntry e = db.RootKey.Child("t");
+            RoundTrip(e, "texte é");
+            RoundTrip(e, -42);
+            RoundTrip(e, long.MaxValue);
+            RoundTrip(e, 3.25);
+            RoundTrip(e, true);
+            RoundTrip(e, new DateTime(2020, 5, 6, 7, 8, 9));
+            RoundTrip(e, new Version(1, 2, 3, 4));
+            RoundTrip(e, CultureInfo.GetCultureInfo("fr-FR"));
+            RoundTrip(e, typeof(Uri));
+            RoundTrip(e, FileAttributes.Hidden | FileAttributes.ReadOnly);
+            RoundTrip(e, DayOfWeek.Friday);
+            RoundTrip(e, Guid.NewGuid());
+            RoundTrip(e, new[] { 1, 2, 3 });
+            Assert.Equal(7, e["empty"].getValue(7));
+            db.StringEncoding = DataStringEncoding.UTF8;
+            e.ValueField.Value = "utf8 é";
+            Assert.Equal(5 + 7, e.ValueField.ValueStreamLength);
+            Assert.Equal("utf8 é", e.ValueField.Value);
+            db.Close();
+        }
+
+        [Fact]
+        public void ValueAndBlobStreams()
+        {
+            string file = TempFile();
+            IDatabase db = TortabexDatabase.Create(file, false);
+            IField f = db.RootKey.Child("s")["data"];
+            byte[] data = new byte[5000];
+            for (int i = 0; i < data.Length; i++) data[i] = (byte)(i % 251 + 1);
+            f.ValueStream.Write(data, 0, 200);
+            f.ValueStream.SetLength(10);
+            f.BlobStream.Write(data, 0, data.Length);
+            f.BlobStream.SetLength(4000);
+            db.Commit();
+            db.Close();
+
+            db = TortabexDatabase.Load(file, true);
+            f = db.RootKey.Child("s")["data"];
+            Assert.Equal(new long[] { 10, 4000 }, new[] { f.ValueStreamLength, f.BlobStreamLength });
+            byte[] read = new byte[4000];
+            f.ValueStream.Position = 0;
+            Assert.Equal(10, f.ValueStream.Read(read, 0, 100));
+            Assert.Equal(data[9], read[9]);
+            f.BlobStream.Position = 0;
+            Assert.Equal(4000, new BinaryReader(f.BlobStream).Read(read, 0, 4000));
+            Assert.Equal(data[3999], read[3999]);
+            db.Close();
+        }
+
+        [Fact]
+        public void FlushAndSafeStateKeepDataWithoutCommit()
+        {
+            string file = TempFile();
+            IDatabase db = TortabexDatabase.Create(file, false);
+            db.RootKey.Child("a").ValueField.Value = "flushed";
+            db.Flush();
+            db.EnsureSafeState = true;
+            db.RootKey.Child("b")["n"].setValue(5);
+            db.Close();
+            db = TortabexDatabase.Load(file, true);
+            Assert.Equal("flushed", db.RootKey.Child("a").ValueField.Value);
+            Assert.Equal(5, db.RootKey.Child("b")["n"].getValue<int>());
+            db.Close();
+        }
     }
 }
