@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using Tortabex.Data;
@@ -135,6 +136,18 @@ namespace Tortabex.Tests
             Assert.Equal(new[] { 1, 0, 0, 1 }, new[] { e.FieldCount, e.IndexedNodeCount, e.PropertyCount, e.ChildCount });
             e.ClearAll();
             Assert.Equal(0, e.ChildCount);
+            db.Close();
+        }
+
+        [Fact]
+        public void DeletingChildrenKeepsTheOthers()
+        {
+            IDatabase db = TortabexDatabase.Create(Path.GetTempPath());
+            IEntry r = db.RootKey;
+            for (int i = 0; i < 30; i++) r.Child("e" + i);
+            for (int i = 0; i < 30; i += 2) r.Child("e" + i).Delete();
+            Assert.Equal(15, new List<string>(r.GetChildNames()).Count);
+            Assert.Equal(15, r.ChildCount);
             db.Close();
         }
 

@@ -1298,10 +1298,10 @@ namespace Tortabex.Data.Kernel
 							parent.childCount++;
 
 							// When the replacement is the right child itself, its own link must
-							// not point back to itself, so that slot becomes 0; the same test on
-							// the left side keeps the rule symmetric.
+							// not point back to itself, so that slot keeps the replacement's own
+							// right subtree; the same test on the left side keeps the rule symmetric.
 							temp.bTreeLeftChild = left == replacementNode ? 0 : left;
-							temp.bTreeRightChild = right == replacementNode ? 0 : right;
+							temp.bTreeRightChild = right == replacementNode ? temp.bTreeRightChild : right;
 							temp.modified = true;
 
 							if (temp.bTreeLeftChild != 0)
