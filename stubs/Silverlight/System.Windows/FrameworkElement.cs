@@ -1,7 +1,9 @@
-// Stand-in for Silverlight's UIElement and FrameworkElement (System.Windows): the Loaded event, which
-// the plug-in raises through RaiseLoaded, and FindName over the names of the XAML that built the element.
+// Stand-in for Silverlight's UIElement and FrameworkElement (System.Windows): Effect, Width, Height, the
+// Loaded event, which the plug-in raises through RaiseLoaded, and FindName over the names of the XAML
+// that built the element.
 using System.Collections.Generic;
 using System.Windows.Markup;
+using System.Windows.Media.Effects;
 
 namespace System.Windows
 {
@@ -13,6 +15,7 @@ namespace System.Windows
 
     public class UIElement : DependencyObject
     {
+        public Effect Effect { get; set; }
     }
 
     public class FrameworkElement : UIElement
@@ -20,6 +23,10 @@ namespace System.Windows
         internal Dictionary<string, object> Names;
 
         public event RoutedEventHandler Loaded;
+
+        public double Width { get; set; }
+
+        public double Height { get; set; }
 
         public object FindName(string name)
         {

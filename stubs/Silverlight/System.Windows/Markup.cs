@@ -173,6 +173,11 @@ namespace System.Windows.Markup
 
         private static object Convert(string value, Type type)
         {
+            // "{}" escapes a value that would otherwise be read as a markup extension.
+            if (value.StartsWith("{}"))
+            {
+                value = value.Substring(2);
+            }
             return TypeDescriptor.GetConverter(type).ConvertFromInvariantString(value);
         }
 
