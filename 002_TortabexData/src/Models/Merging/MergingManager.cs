@@ -48,12 +48,13 @@ namespace Tortabex.Data.Models.Merging
 
         private void MergeFields(IEntry source, IEntry target)
         {
-            foreach (var sourceField in source.GetFields())
+            foreach (var fieldName in source.GetFieldNames())
             {
+                var sourceField = source[fieldName, false];
                 if (FailOnFielNameCollision && !string.IsNullOrEmpty(sourceField.Name) && target.FieldExists(sourceField.Name))
                     throw new DuplicateKeyNameException(string.Format("source:{0} target:{1}",
                         sourceField.Parent.FullPath + "+" + sourceField.Name,
-                        target.Parent.FullPath + "+" + target.Name));
+                        target.FullPath + "+" + sourceField.Name));
 
                 // Each target field is emptied and both streams are rewound before the copy, so
                 // the target ends as an exact copy and not a mix of old and new bytes.
