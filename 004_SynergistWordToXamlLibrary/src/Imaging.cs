@@ -29,7 +29,7 @@ namespace Synergist.WordToXamlLibrary
 		{
 			if (fileName.StartsWith("file:///"))
 			{
-				fileName = fileName.Substring(8);
+				fileName = new Uri(fileName).LocalPath;
 			}
 
 			if (!File.Exists(fileName))
@@ -50,7 +50,7 @@ namespace Synergist.WordToXamlLibrary
 				return "{DynamicResource " + shortFileName + "}";
 			}
 
-			string newImagePath = this.directory + "\\" + shortFileName;
+			string newImagePath = Path.Combine(this.directory, shortFileName);
 
 			string newDirectory = Path.GetDirectoryName(newImagePath);
 			if (!Directory.Exists(newDirectory))
@@ -92,8 +92,8 @@ namespace Synergist.WordToXamlLibrary
 					// Create a System.Drawing.Image from this stream
 					using (System.Drawing.Image drawing = System.Drawing.Image.FromStream(stream))
 					{
-						// Replace any forward slashes with backwards slashes
-						string newImagePath = this.directory + "\\" + fileName.Replace('/', '\\');
+						// Replace any forward slashes with the system's separator
+						string newImagePath = Path.Combine(this.directory, fileName.Replace('/', Path.DirectorySeparatorChar));
 
 						// The image must stay inside the output directory
 						if (!this.IsInsideDirectory(newImagePath))
