@@ -124,6 +124,7 @@ namespace Tortabex.Tests
             Assert.Throws<DuplicateKeyNameException>(() => e["f"].Name = "g");
             e["f"].Name = "h";
             Assert.Equal("v", e["h"].Value);
+            Assert.True(e["h"].Parent.Equals(e));
             Assert.Throws<DuplicateKeyNameException>(() => e.Child("x").Name = "c");
             c.Parent.Name = "c2";
             Assert.Equal("/e/c2/d", c.FullPath);
@@ -144,10 +145,13 @@ namespace Tortabex.Tests
         {
             IDatabase db = TortabexDatabase.Create(Path.GetTempPath());
             IEntry r = db.RootKey;
-            for (int i = 0; i < 30; i++) r.Child("e" + i);
+            for (int i = 0; i < 30; i++) r.Child("e" + i + "/x")["f"].Value = "v";
             for (int i = 0; i < 30; i += 2) r.Child("e" + i).Delete();
             Assert.Equal(15, new List<string>(r.GetChildNames()).Count);
             Assert.Equal(15, r.ChildCount);
+            db.Flush();
+            for (int i = 0; i < 30; i += 2) r.Child("n" + i + "/x")["f"].Value = "n";
+            for (int i = 1; i < 30; i += 2) Assert.Equal("v", r.Child("e" + i + "/x")["f"].Value);
             db.Close();
         }
 

@@ -61,8 +61,9 @@ namespace Tortabex.Data.Kernel.Caching
             int index = 0;
             if (key.Equals(last.key) && last.valid)
             {
+                // A hit keeps a lock taken earlier: the locker releases it itself.
                 last.miss = 0;
-                last.lockUsage = lockForUsage;
+                last.lockUsage |= lockForUsage;
                 return true;
             }
             else
@@ -74,7 +75,7 @@ namespace Tortabex.Data.Kernel.Caching
                     {
                         last = item;
                         last.miss = 0;
-                        last.lockUsage = lockForUsage;
+                        last.lockUsage |= lockForUsage;
                         return true;
                     }
                     item.miss++;
