@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using Tortabex.Data;
 using Tortabex.Data.Common.Exceptions;
+using Tortabex.Data.Models;
 
 namespace TortabexExample
 {
@@ -53,6 +54,16 @@ namespace TortabexExample
                 Console.WriteLine("Write refused: " + ex.Message);
             }
             db.Close();
+
+            // An object model over a database: an application settings file beside the database file.
+            string folder = Path.GetDirectoryName(Path.GetFullPath(file));
+            ApplicationConfigurationDocument settings = new ApplicationConfigurationDocument("TortabexExample", false, folder);
+            settings.ContentKey["theme"].setValue("dark");
+            settings.Commit();
+            settings.Close();
+            settings = new ApplicationConfigurationDocument("TortabexExample", true, folder);
+            Console.WriteLine("Settings theme = " + settings.ContentKey["theme"].getValue<string>());
+            settings.Close();
             return 0;
         }
     }
