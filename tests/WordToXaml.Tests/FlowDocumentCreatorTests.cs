@@ -11,7 +11,7 @@ using Xunit;
 
 namespace WordToXaml.Tests
 {
-	public class FlowDocumentCreatorTests : IProgress, IDisposable
+	public partial class FlowDocumentCreatorTests : IProgress, IDisposable
 	{
 		private const string Namespaces = "xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\" xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\" xmlns:wp=\"http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing\" xmlns:v=\"urn:schemas-microsoft-com:vml\"";
 
