@@ -106,12 +106,20 @@ namespace WordToXaml.Tests
 
 		private string WordOpenXml(string body)
 		{
+			return this.Open(body).WordOpenXML;
+		}
+
+		/// <summary>
+		/// Opens the body's .docx in Word, as the add-in hands its document on, and quits Word.
+		/// </summary>
+		private Document Open(string body)
+		{
 			object name = this.Docx(body);
 			object none = Type.Missing;
 			ApplicationClass word = new ApplicationClass();
-			string wordOpenXml = word.Documents.Open(ref name, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none).WordOpenXML;
+			Document document = word.Documents.Open(ref name, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none);
 			word.Quit(ref none, ref none, ref none);
-			return wordOpenXml;
+			return document;
 		}
 
 		/// <summary>

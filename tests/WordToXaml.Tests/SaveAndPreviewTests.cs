@@ -30,11 +30,7 @@ namespace WordToXaml.Tests
 			string path = Environment.GetEnvironmentVariable("PATH");
 			Environment.SetEnvironmentVariable("PATH", this.folder + ":" + path);
 
-			object name = this.Docx("<w:p><w:r><w:t>Saved</w:t></w:r></w:p>");
-			object none = Type.Missing;
-			ApplicationClass word = new ApplicationClass();
-			Document document = word.Documents.Open(ref name, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none, ref none);
-			word.Quit(ref none, ref none, ref none);
+			Document document = this.Open("<w:p><w:r><w:t>Saved</w:t></w:r></w:p>");
 			string fileName = Path.Combine(this.folder, "saved.XAML");
 			string offered = null;
 
