@@ -83,6 +83,18 @@ namespace Tortabex.Tests
         }
 
         [Fact]
+        public void NewFileClosedBeforeCommitReopensEmpty()
+        {
+            string file = TempFile();
+            IDatabase db = TortabexDatabase.Create(file, false);
+            db.RootKey.Child("a").ValueField.Value = "unsaved";
+            db.Close();
+            db = TortabexDatabase.Load(file);
+            Assert.False(db.RootKey.ChildExists("a"));
+            db.Close();
+        }
+
+        [Fact]
         public void ReadOnlyRefusesWrites()
         {
             IDatabase db = TortabexDatabase.Load(Committed(), true);
@@ -197,6 +209,8 @@ namespace Tortabex.Tests
             for (int i = 0; i < data.Length; i++) data[i] = (byte)(i % 251 + 1);
             f.ValueStream.Write(data, 0, 200);
             f.ValueStream.SetLength(10);
+            f.ValueStream.SetLength(2);
+            f.ValueStream.SetLength(10);
             f.BlobStream.Write(data, 0, data.Length);
             f.BlobStream.SetLength(4000);
             db.Commit();
@@ -208,7 +222,7 @@ namespace Tortabex.Tests
             byte[] read = new byte[4000];
             f.ValueStream.Position = 0;
             Assert.Equal(10, f.ValueStream.Read(read, 0, 100));
-            Assert.Equal(data[9], read[9]);
+            Assert.Equal(new byte[] { data[1], 0 }, new[] { read[1], read[2] });
             f.BlobStream.Position = 0;
             Assert.Equal(4000, new BinaryReader(f.BlobStream).Read(read, 0, 4000));
             Assert.Equal(data[3999], read[3999]);
@@ -224,6 +238,9 @@ namespace Tortabex.Tests
             db.Flush();
             db.EnsureSafeState = true;
             db.RootKey.Child("b")["n"].setValue(5);
+            IField blob = db.RootKey.Child("x")["b"];
+            blob.BlobStream.Write(new byte[3000], 0, 3000);
+            blob.Delete();
             db.Close();
             db = TortabexDatabase.Load(file, true);
             Assert.Equal("flushed", db.RootKey.Child("a").ValueField.Value);

@@ -200,6 +200,13 @@ namespace Tortabex.Tests
             Assert.Equal(640, conf.ContentKey.Child("window")["width"].getValue<int>());
             conf.Close();
             Assert.Throws<ArgumentException>(() => new ApplicationConfigurationDocument("a\0b", false, dir));
+
+            conf = new ApplicationConfigurationDocument("Fresh.exe", false, dir);
+            conf.ContentKey["unsaved"].setValue(1);
+            conf.Close();
+            conf = new ApplicationConfigurationDocument("Fresh.exe", false, dir);
+            Assert.False(conf.ContentKey.FieldExists("unsaved"));
+            conf.Close();
         }
 
         [Fact]

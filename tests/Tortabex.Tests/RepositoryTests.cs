@@ -104,6 +104,15 @@ namespace Tortabex.Tests
             Assert.Equal(Pattern(100, 5).Skip(70).Take(10), buffer);
             shortStream.Position = 95;
             Assert.Equal(5, shortStream.Read(buffer, 0, 10));
+
+            target = new MemoryStream();
+            target.Write(new byte[100], 0, 100);
+            cached = new CachedStream(target);
+            cached.Position = 99;
+            cached.Write(new byte[] { 7 }, 0, 1);
+            Assert.Equal(0, cached.Read(buffer, 0, 10));
+            cached.Flush();
+            Assert.Equal(100, target.Length);
         }
 
         [Fact]

@@ -201,9 +201,9 @@ namespace Tortabex.Data.Implementation
                 header.primaryRootNode = nodeId;
                 this.Header = header;
 
-                // The header is saved right away so the allocated root node id is stored in the
-                // file.
-                this.SaveDatabaseHeader();
+                // The new root node and the header are flushed right away so the allocated root
+                // node is stored in the file.
+                this.FlushDisk();
             }
 
             this.KernelPrimaryRoot = LoadEntryForNode(nodeId, false);

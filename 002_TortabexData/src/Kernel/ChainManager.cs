@@ -325,8 +325,8 @@ namespace Tortabex.Data.Kernel
 
         /// <summary>
         /// Grows or shrinks the chain to exactly newBlockCount blocks. When it shrinks, the new
-        /// tail is cut off and spaceToClearAtEnd bytes at the end of its payload are zeroed, at
-        /// most one payload.
+        /// tail is cut off; spaceToClearAtEnd bytes at the end of the last block's payload are
+        /// zeroed, at most one payload.
         /// </summary>
         public void Chain_AdjustCount(ulong blockId, ulong newBlockCount, ushort spaceToClearAtEnd = 0)
         {
@@ -347,7 +347,7 @@ namespace Tortabex.Data.Kernel
                     if (next == 0)
                     {
                         if (newBlockCount == 0)
-                            return;
+                            break;
 
                         next = Bitmap.Bitmap_GetOrCreateFreeBlock(Blocks.Page_GetPageForBlock(blockId));
                         Chain_SetNext(blockId, next);
@@ -359,14 +359,14 @@ namespace Tortabex.Data.Kernel
                     }
                 }
 
+                if (spaceToClearAtEnd > 0)
+                {
+                    spaceToClearAtEnd = Math.Min(AddresseableBlockSpace, spaceToClearAtEnd);
+                    Blocks.Block_Low_Clear(blockId, (ushort)(8 + (AddresseableBlockSpace - spaceToClearAtEnd)), spaceToClearAtEnd);
+                }
                 if (next != 0)
                 {
                     Chain_SetNext(blockId, 0);
-                    if (spaceToClearAtEnd > 0)
-                    {
-                        spaceToClearAtEnd = Math.Min(AddresseableBlockSpace, spaceToClearAtEnd);
-                        Blocks.Block_Low_Clear(blockId, (ushort)(8 + (AddresseableBlockSpace - spaceToClearAtEnd)), spaceToClearAtEnd);
-                    }
                     Chain_Release(next);
                 }
             }

@@ -37,6 +37,7 @@ namespace Tortabex.Data.Models
             {
                 Database = TortabexDatabase.Create(fileName, true, cacheDirectory);
                 WriteDocumentType();
+                Database.Commit();
             }
             else
             {

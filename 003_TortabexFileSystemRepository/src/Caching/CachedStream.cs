@@ -57,6 +57,8 @@ namespace Tortabex.FileSystem.Repository.Caching
 		public override void Flush()
 		{
 			cache.Flush();
+			// The cache writes whole blocks back, so the target is cut to this stream's length.
+			if (targetStream.Length > Length) targetStream.SetLength(Length);
 			targetStream.Flush();
 		}
 
@@ -87,6 +89,7 @@ namespace Tortabex.FileSystem.Repository.Caching
 
 		public override int Read([In, Out] byte[] buffer, int offset, int count)
 		{
+			count = (int)Math.Max(0, Math.Min(count, Length - position));
 			int result = cache.Read((ulong) position, buffer, offset, count);
 			position += result;
 			return result;

@@ -57,7 +57,7 @@ namespace Tortabex.FileSystem.Repository.Streams
 
         public void Flush()
         {
-            if (FirstStreamInChain != 0)
+            if (FirstStreamInChain != 0 && FirstFreeStreamObject.Modified)
             {
                 FirstFreeStreamObject.Save(false);
             }

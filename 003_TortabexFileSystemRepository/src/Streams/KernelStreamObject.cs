@@ -360,13 +360,12 @@ namespace Tortabex.FileSystem.Repository.Streams
                     }
                 }
             }
-            // Flush bin data if AlwaysFlush
-            if(BinManager.AlwaysFlush)
-                BinManager.Flush();
-
             // Modified is cleared only after the stream block and its index blocks have been
             // written.
             Modified = false;
+            // Flush bin data if AlwaysFlush
+            if(BinManager.AlwaysFlush)
+                BinManager.Flush();
         }
 
         /// <summary>
