@@ -84,6 +84,7 @@ namespace Synergist.WordToXamlLibrary
 				if (dialog.ShowDialog() == DialogResult.OK)
 				{
 					Cursor.Current = Cursors.WaitCursor;
+					bool created = false;
 
 					// Four steps match the four StepProgress calls: loading, reading the XML,
 					// transforming and done.
@@ -98,6 +99,7 @@ namespace Synergist.WordToXamlLibrary
 							{
 									this.CreateXaml(document.WordOpenXML, dialog.FileName, progressForm);
 									progressForm.StepProgress(Resources.Done);
+									created = true;
 							}
 							catch (IOException exception)
 							{
@@ -119,8 +121,10 @@ namespace Synergist.WordToXamlLibrary
 					}
 
 					Cursor.Current = Cursors.Default;
-					// Opens the saved file with the program associated with its extension.
-					Process.Start(dialog.FileName);
+					// Opens the saved file with the program associated with its extension, once it is
+					// written.
+					if (created)
+						Process.Start(dialog.FileName);
 				}
 			}
 		}

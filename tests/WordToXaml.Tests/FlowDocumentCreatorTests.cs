@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Xml;
 using Microsoft.Office.Interop.Word;
 using Synergist.WordToXamlLibrary;
@@ -104,6 +105,22 @@ namespace WordToXaml.Tests
 			Assert.Contains("Data=\"m 0,0 l 100,0 100,100 z\"", xaml);
 		}
 
+		[Fact]
+		public void WpfStartsAListForEachNumbering()
+		{
+			string item = "<w:p><w:pPr><w:numPr><w:numId w:val=\"{0}\"/></w:numPr></w:pPr><w:r><w:t>{1}</w:t></w:r></w:p>";
+			string body = string.Format(item, 1, "Red") + string.Format(item, 1, "Blue") + string.Format(item, 2, "One") + string.Format(item, 2, "Two");
+			XmlDocument document = new XmlDocument();
+			document.LoadXml(new FlowDocumentCreator(new FlowDocumentOptions { AutoPagePadding = true }).CreateXaml(this.Docx(body)));
+
+			List<string> lists = new List<string>();
+			foreach (XmlElement list in document.GetElementsByTagName("List"))
+			{
+				lists.Add(list.GetAttribute("MarkerStyle") + ":" + string.Join(",", list.SelectNodes(".//@Text").Cast<XmlAttribute>().Select(text => text.Value)));
+			}
+			Assert.Equal(new[] { "Disc:Red,Blue", "Decimal:One,Two" }, lists);
+		}
+
 		private string WordOpenXml(string body)
 		{
 			return this.Open(body).WordOpenXML;
@@ -139,7 +156,7 @@ namespace WordToXaml.Tests
 			{
 				Write(zip, "[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"xml\" ContentType=\"application/xml\"/><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"png\" ContentType=\"image/png\"/></Types>");
 				Write(zip, "word/document.xml", "<w:document " + Namespaces + "><w:body>" + body + "</w:body></w:document>");
-				Write(zip, "word/numbering.xml", "<w:numbering " + Namespaces + "><w:abstractNum w:abstractNumId=\"0\"><w:lvl w:ilvl=\"0\"><w:numFmt w:val=\"bullet\"/></w:lvl></w:abstractNum><w:num w:numId=\"1\"><w:abstractNumId w:val=\"0\"/></w:num></w:numbering>");
+				Write(zip, "word/numbering.xml", "<w:numbering " + Namespaces + "><w:abstractNum w:abstractNumId=\"0\"><w:lvl w:ilvl=\"0\"><w:numFmt w:val=\"bullet\"/></w:lvl></w:abstractNum><w:num w:numId=\"1\"><w:abstractNumId w:val=\"0\"/></w:num><w:abstractNum w:abstractNumId=\"1\"><w:lvl w:ilvl=\"0\"><w:numFmt w:val=\"decimal\"/></w:lvl></w:abstractNum><w:num w:numId=\"2\"><w:abstractNumId w:val=\"1\"/></w:num></w:numbering>");
 				Write(zip, "word/_rels/document.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"image\" Target=\"media/image1.png\"/><Relationship Id=\"rId2\" Type=\"image\" Target=\"" + new Uri(Path.Combine(pictures, "linked.png")).AbsoluteUri + "\" TargetMode=\"External\"/></Relationships>");
 				using (Stream stream = zip.CreateEntry("word/media/image1.png").Open())
 				{

@@ -19,9 +19,10 @@ namespace WordToXaml.Tests
 	public partial class FlowDocumentCreatorTests
 	{
 		[Theory]
-		[InlineData("Save")]
-		[InlineData("Cancel")]
-		public void CreateSavesTheFileChosenInTheSaveAsDialogAndOpensIt(string button)
+		[InlineData("Save", 1)]
+		[InlineData("Cancel", 1)]
+		[InlineData("Save", 60)]
+		public void CreateSavesTheFileChosenInTheSaveAsDialogAndOpensIt(string button, int nameRepeats)
 		{
 			// xdg-open, to which Mono hands a document to open, is replaced by one recording its argument.
 			string opened = Path.Combine(this.folder, "opened");
@@ -31,8 +32,9 @@ namespace WordToXaml.Tests
 			Environment.SetEnvironmentVariable("PATH", this.folder + ":" + path);
 
 			Document document = this.Open("<w:p><w:r><w:t>Saved</w:t></w:r></w:p>");
-			string fileName = Path.Combine(this.folder, "saved.XAML");
-			string offered = null;
+			// 60 repeats make a name longer than the file system allows: the file can't be created.
+			string fileName = Path.Combine(this.folder, string.Concat(Enumerable.Repeat("saved", nameRepeats)) + ".XAML");
+			string offered = null, error = null;
 
 			// The user reads the dialog, types a full path and presses the button.
 			using (Timer timer = new Timer { Interval = 100 })
@@ -40,9 +42,14 @@ namespace WordToXaml.Tests
 				timer.Tick += (sender, e) =>
 				{
 					Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == "Save As");
-					if (dialog != null)
+					Form errorBox = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == "Error Creating XAML File");
+					if (errorBox != null)
 					{
-						timer.Stop();
+						error = errorBox.Text;
+						errorBox.Close();
+					}
+					if (dialog != null && offered == null)
+					{
 						Control[] controls = dialog.Controls.Cast<Control>().ToArray();
 						offered = string.Join("|", controls.OfType<ComboBox>().Select(box => box.Text));
 						controls.OfType<ComboBox>().First(box => box.Text == "doc.XAML").Text = fileName;
@@ -55,9 +62,10 @@ namespace WordToXaml.Tests
 
 				Assert.StartsWith("XAML Files (*.XAML)|doc.XAML|", offered);
 				Assert.Empty(Application.OpenForms);
-				if (button == "Cancel")
+				if (button == "Cancel" || nameRepeats > 1)
 				{
 					Assert.Null(failure);
+					Assert.Equal(nameRepeats > 1, error != null);
 					Assert.False(File.Exists(fileName) || File.Exists(opened));
 					return;
 				}

@@ -28,9 +28,9 @@
     </Paragraph>
   </xsl:template>
 
-  <!-- The first paragraph of a list holds the List; the others follow as its items. -->
+  <!-- The first paragraph of a list (one numId) holds the List; the others follow as its items. -->
   <xsl:template match="w:p[w:pPr/w:numPr]">
-    <xsl:if test="not(preceding-sibling::*[1][w:pPr/w:numPr])">
+    <xsl:if test="not(preceding-sibling::*[1][w:pPr/w:numPr/w:numId/@w:val = current()/w:pPr/w:numPr/w:numId/@w:val])">
       <xsl:variable name="numFmt"><xsl:call-template name="numFmt"/></xsl:variable>
       <List MarkerStyle="Decimal">
         <xsl:if test="$numFmt = 'bullet'">
@@ -47,7 +47,7 @@
         <xsl:apply-templates select="w:r | w:hyperlink/w:r"/>
       </Paragraph>
     </ListItem>
-    <xsl:apply-templates select="following-sibling::*[1][w:pPr/w:numPr]" mode="item"/>
+    <xsl:apply-templates select="following-sibling::*[1][w:pPr/w:numPr/w:numId/@w:val = current()/w:pPr/w:numPr/w:numId/@w:val]" mode="item"/>
   </xsl:template>
 
   <xsl:template match="w:tbl">
