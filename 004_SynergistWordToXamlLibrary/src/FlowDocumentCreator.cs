@@ -155,9 +155,14 @@ namespace Synergist.WordToXamlLibrary
 			// it.
 			XsltArgumentList arguments = this.SetArguments(new Imaging(directory));
 
-			transform.Transform(xml, arguments, writer);
-
-			writer.Close();
+			try
+			{
+				transform.Transform(xml, arguments, writer);
+			}
+			finally
+			{
+				writer.Close();
+			}
 		}
 
 		public string CreateXaml(string wordFilename)

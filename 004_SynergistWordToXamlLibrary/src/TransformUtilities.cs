@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Synergist.WordToXamlLibrary
 {
@@ -94,15 +95,15 @@ namespace Synergist.WordToXamlLibrary
 			}
 
 			double size = 0.0;
-			// A trailing "f" marks a fraction of 65536, so "32768f" is 0.5; "%" values are used as
-			// written, without dividing by 100.
+			// A trailing "f" marks a fraction of 65536, so "32768f" is 0.5; "%" values are
+			// hundredths, so "10%" is 0.1.
 			if (arcSize.Contains('f'))
 			{
 				size = double.Parse(arcSize.Substring(0, arcSize.Length - 1), CultureInfo.InvariantCulture) / 65536;
 			}
 			else if (arcSize.Contains('%'))
 			{
-				size = double.Parse(arcSize.Substring(0, arcSize.Length - 1), CultureInfo.InvariantCulture);
+				size = double.Parse(arcSize.Substring(0, arcSize.Length - 1), CultureInfo.InvariantCulture) / 100;
 			}
 			else
 			{
@@ -128,14 +129,11 @@ namespace Synergist.WordToXamlLibrary
 
 			string[] segtypes = new string[] { "nf", "ns", "ae", "al", "at", "ar", "wa", "wr", "qx", "qy", "qb", "m", "l", "c", "x", "e", "t", "r", "v", };
 			string step1 = vmlPath.Replace('@', ' ');
-			foreach (string segtype in segtypes)
-			{
-				// A space before each segment name lets the split below separate commands from
-				// their coordinates.
-				step1 = step1.Replace(segtype, " " + segtype);
-			}
+			// A space before each segment name lets the split below separate commands from their
+			// coordinates; two-letter names come first in the list, so "qx" is not split apart.
+			step1 = Regex.Replace(step1, string.Join("|", segtypes), " $0");
 
-			string[] args = step1.Split(' ');
+			string[] args = step1.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
 			StringBuilder sb = new StringBuilder();
 			for (int i = 0; i < args.Length; i++)
@@ -152,15 +150,15 @@ namespace Synergist.WordToXamlLibrary
 
 					case "l":
 						sb.Append("l ");
-						// Coordinate pairs are read until the next segment name, then the index
-						// steps back one so the loop increment lands on that name.
+						// Coordinate pairs are read until the next segment name or the end of the
+						// path, then the index steps back one so the loop increment lands on that name.
 						i++;
 						do
 						{
 							sb.AppendFormat("{0},{1} ", args[i], args[i + 1]);
 							i += 2;
 						}
-						while (!segtypes.Contains(args[i]));
+						while (i + 1 < args.Length && !segtypes.Contains(args[i]));
 
 						i--;
 						break;

@@ -16,7 +16,7 @@ namespace WordToXaml.Tests
 	{
 		private const string Namespaces = "xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\" xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\" xmlns:wp=\"http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing\" xmlns:v=\"urn:schemas-microsoft-com:vml\"";
 
-		private const string Shapes = "<w:p><w:r><w:t>Price {0}</w:t><w:pict><v:roundrect arcsize=\"32768f\" style=\"width:100pt;height:50pt\"><v:shadow on=\"t\" offset=\"3pt,4pt\"/></v:roundrect><v:shape path=\"m 0 0l 100 0 100 100x e\" style=\"width:10pt;height:10pt\"/></w:pict></w:r></w:p>";
+		private const string Shapes = "<w:p><w:r><w:t>Price {0}</w:t><w:pict><v:roundrect arcsize=\"32768f\" style=\"width:100pt;height:50pt\"><v:shadow on=\"t\" offset=\"3pt,4pt\"/></v:roundrect><v:shape path=\"m 0 0l 100 0 100 100x e\" style=\"width:10pt;height:10pt\"/><v:roundrect arcsize=\"10%\" style=\"width:100pt;height:50pt\"/><v:shape path=\"m 0 0 l 10 10 qx 20 20 l 30 30\" style=\"width:10pt;height:10pt\"/></w:pict></w:r></w:p>";
 
 		private const string Body = "<w:p><w:pPr><w:pStyle w:val=\"Heading1\"/></w:pPr><w:r><w:t>Title</w:t></w:r></w:p><w:p><w:r><w:rPr><w:b/><w:i/><w:u w:val=\"single\"/><w:sz w:val=\"24\"/><w:color w:val=\"FF0000\"/></w:rPr><w:t>Bold</w:t><w:br/></w:r></w:p><w:tbl><w:tr><w:tc><w:p><w:r><w:t>A1</w:t></w:r></w:p></w:tc></w:tr></w:tbl><w:p><w:pPr><w:numPr><w:numId w:val=\"1\"/></w:numPr></w:pPr><w:r><w:t>Item</w:t></w:r></w:p><w:p><w:r><w:drawing><wp:extent cx=\"19050\" cy=\"19050\"/><a:blip r:embed=\"rId1\"/></w:drawing></w:r></w:p>" + Shapes;
 
@@ -103,6 +103,8 @@ namespace WordToXaml.Tests
 			Assert.Contains("ShadowDepth=\"6.666", xaml);
 			Assert.Contains("Direction=\"306.869", xaml);
 			Assert.Contains("Data=\"m 0,0 l 100,0 100,100 z\"", xaml);
+			Assert.Contains("CornerRadius=\"6.666", xaml);
+			Assert.Contains("Data=\"m 0,0 l 10,10 l 30,30 \"", xaml);
 		}
 
 		[Fact]
