@@ -72,6 +72,7 @@ namespace PreviewSilverlight.Tests
         {
             List list = (List)Show("<p:List" + Namespaces + "><p:ListItem/><p:ListItem/></p:List>");
             Assert.Equal(2, list.ListItems.Count);
+            Assert.Empty(((List)Show("<p:List" + Namespaces + "/>")).ListItems);
         }
     }
 }

@@ -13,8 +13,7 @@ namespace PreviewSilverlight
     public partial class List : UserControl
     {
         /// <summary>
-        /// ContentProperty makes child elements in markup go to ListItems, which starts null until
-        /// set.
+        /// ContentProperty makes child elements in markup go to ListItems, which starts empty.
         /// </summary>
         public List()
         {
@@ -22,7 +21,7 @@ namespace PreviewSilverlight
         }
 
         // Content Property, "ListItems".
-        private ObservableCollection<ListItem> _listitems;
+        private ObservableCollection<ListItem> _listitems = new ObservableCollection<ListItem>();
         /// <summary>
         /// Plain CLR property with no change notification; the setter replaces the collection
         /// reference.

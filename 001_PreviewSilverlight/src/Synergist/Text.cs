@@ -58,9 +58,12 @@ namespace Synergist
             if (textBlock != null)
             {
                 textBlock.Loaded += OnTextBlockLoaded;
-                // Strips right away even when the new value is false; inlines present now may
-                // differ from those present once loaded.
-                UpdateInlines(textBlock.Inlines);
+                // Strips right away when the new value is true; inlines present now may differ
+                // from those present once loaded.
+                if ((bool)args.NewValue)
+                {
+                    UpdateInlines(textBlock.Inlines);
+                }
             }
         }
 
