@@ -116,6 +116,21 @@ namespace Tortabex.Tests
         }
 
         [Fact]
+        public void CachedWritesReachTheTargetAfterAReadAndOnDispose()
+        {
+            MemoryStream target = new MemoryStream(new byte[128]);
+            CachedStream cached = new CachedStream(target);
+            cached.Read(new byte[1], 0, 1);
+            cached.Position = 8;
+            cached.Write(new byte[] { 5 }, 0, 1);
+            cached.Position = 70;
+            cached.Write(new byte[] { 6 }, 0, 1);
+            cached.Dispose();
+            Assert.Equal(6, target.ToArray()[70]);
+            Assert.Equal(5, target.ToArray()[8]);
+        }
+
+        [Fact]
         public void UncachedWriteDropsEveryBlockItSpans()
         {
             MemoryStream target = new MemoryStream(new byte[256]);

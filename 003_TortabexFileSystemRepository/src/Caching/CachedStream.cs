@@ -62,6 +62,13 @@ namespace Tortabex.FileSystem.Repository.Caching
 			targetStream.Flush();
 		}
 
+		protected override void Dispose(bool disposing)
+		{
+			// Dirty blocks are written to the target before the stream goes; the target stays open.
+			if (disposing) Flush();
+			base.Dispose(disposing);
+		}
+
 		public override long Length
 		{
 			get

@@ -136,6 +136,7 @@ namespace Tortabex.FileSystem.Repository.Caching
     			if (Cache.Get(baseBlockId, out item, false))
     			{
     				Buffer.BlockCopy(buffer, offset, item.Value, (int) blockOffset, count);
+    				item.modified = true;
     			}
     			else
     			{
