@@ -409,6 +409,10 @@ namespace Tortabex.FileSystem.Repository
             // on force la fermeture de tout les flux associés
             lock (Sync)
             {
+                // si le dépot n'est pas en lecture seule, on vide les données en attente
+                if (!KObjRepository.ReadOnly)
+                    Flush();
+
                 // on ferme les flux et leurs données
                 KObjRepository.Close();
 

@@ -86,6 +86,23 @@ namespace Tortabex.Tests
         }
 
         [Fact]
+        public void ClosingKeepsWhatWasWrittenAndClosesStreamsOnce()
+        {
+            MemoryStream data = new MemoryStream();
+            DataStreamRepository repo = new DataStreamRepository(data, 0, true, false, null);
+            using (KernelStream deleted = repo.CreateStream())
+                deleted.Delete();
+            ulong id;
+            KernelStream s = repo.CreateStream(out id);
+            s.Write(Pattern(9000, 6), 0, 9000);
+            s.Close();
+            s.Close();
+            repo.Close();
+            DataStreamRepository reopened = new DataStreamRepository(new MemoryStream(data.ToArray()), 0, false, true, null);
+            Assert.Equal(Pattern(9000, 6), ReadAll(reopened.OpenStream(id)));
+        }
+
+        [Fact]
         public void CachedStreamReadsAndWritesThroughItsBlocks()
         {
             MemoryStream target = new MemoryStream(Enumerable.Repeat((byte)0xAA, 128).ToArray());

@@ -54,8 +54,8 @@ namespace Tortabex.FileSystem.Repository.Streams
 				lock (Sync)
 				{
 					// True if this stream deleted the object or the object was deleted through
-					// another stream sharing it.
-					return internalDeleted || KObject.Deleted;
+					// another stream sharing it; after Close only the first is known.
+					return internalDeleted || (KObject != null && KObject.Deleted);
 				}
 			}
 		}
@@ -99,8 +99,9 @@ namespace Tortabex.FileSystem.Repository.Streams
 		// MUST BE LOCKED 
 		private void CloseInternal()
 		{
-			// Must run under Sync; after it KObject is null, so CanRead and CanSeek turn false and
-			// other members that use KObject will fail.
+			// Must run under Sync; after it KObject is null, so CanRead, CanSeek and CanWrite turn
+			// false and other members that use KObject will fail. A second call does nothing.
+			if (KObjectReference == null) return;
 			KObjectReference.Dispose();
 			KObjectReference = null;
 			KObject = null;
@@ -128,7 +129,7 @@ namespace Tortabex.FileSystem.Repository.Streams
         {
 	        get
 	        {
-		        return !ReadOnly;
+		        return !ReadOnly && KObject != null;
 	        }
         }
         
