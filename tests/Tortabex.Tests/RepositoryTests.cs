@@ -176,6 +176,21 @@ namespace Tortabex.Tests
         }
 
         [Fact]
+        public void TwoCallersWaitingOnOnePoolBothReturn()
+        {
+            DedicatedThreadPool pool = new DedicatedThreadPool();
+            for (int round = 0; round < 3; round++)
+            {
+                pool.QueueWorkItem(state => Thread.Sleep(100));
+                Thread.Sleep(30);
+                Thread[] callers = { new Thread(pool.EnsureCompletion), new Thread(pool.EnsureCompletion) };
+                foreach (Thread caller in callers) { caller.IsBackground = true; caller.Start(); }
+                foreach (Thread caller in callers) Assert.True(caller.Join(3000));
+            }
+            pool.Stop();
+        }
+
+        [Fact]
         public void CopyStreamsCopiesExactlyAndCanBeCancelled()
         {
             byte[] data = Pattern(70000, 4);

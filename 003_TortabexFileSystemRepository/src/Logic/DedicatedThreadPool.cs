@@ -145,7 +145,9 @@ namespace Tortabex.FileSystem.Repository.Logic
             {
                 lock (SyncRoot)
                 {
-                    if (Paused && !Processing)
+                    // Set again on each turn, as another caller's Resume may have cleared it.
+                    Paused = true;
+                    if (!Processing)
                     {
                         break;
                     }
