@@ -227,9 +227,9 @@ namespace Tortabex.FileSystem.Repository
                 throw new InvalidDataException("Le nombre magique ne correspond pas");
             if (tmp.Header.VersionIdentifier > ChainLayerHeader.VersionIdentifierTmpl)
                 throw new NotSupportedException(String.Format("La version {0} n'est pas supportée", tmp.Header.VersionIdentifier));
-            // Load accepts only 4096-byte blocks, while Create accepts any size of 64 or more.
-            if (tmp.Header.BlockSize != 0x1000)
-                throw new ArgumentException("Seul les blocks de 4 Ko sont supportés");
+            // Load accepts the block sizes Create accepts, 64 or more.
+            if (tmp.Header.BlockSize < 64)
+                throw new ArgumentException("Seul les blocks de 64 octets ou plus sont supportés");
             // Allocate buffer for clear only when we know that the block size is matching
             tmp.clearBlockBuffer = new byte[tmp.Header.BlockSize];
             return tmp;
@@ -242,9 +242,19 @@ namespace Tortabex.FileSystem.Repository
         /// <param name="closeOld">détermine s'il faut fermer le flux qu'on quitte</param>
         public void MoveTo(Stream target, bool closeOld = true, long newBaseAddress = -1)
         {
-            // A negative newBaseAddress keeps the current base address.
+            // A negative newBaseAddress keeps the current base address. With another base address
+            // the layout from BaseAddress is copied to newBaseAddress, so that mapped positions
+            // find the same data.
             if (newBaseAddress < 0) newBaseAddress = BaseAddress;
-            CopyTo(target);
+            if (newBaseAddress == BaseAddress) CopyTo(target);
+            else
+            {
+                if (Data.CanWrite)
+                    Flush();
+                Data.Position = BaseAddress;
+                target.Position = newBaseAddress;
+                MTBufferUtils.CopyStreamsUnsized(Data, target);
+            }
             BaseAddress = newBaseAddress;
             var tmp = Data; Data = target;
             if (closeOld) tmp.Close();

@@ -103,6 +103,23 @@ namespace Tortabex.Tests
         }
 
         [Fact]
+        public void AllocationLayerReopensAndMovesItsLayout()
+        {
+            MemoryStream source = new MemoryStream();
+            MiniAllocationLayer layer = MiniAllocationLayer.Create(source, 0, 512, 1);
+            ulong id = layer.AllocateBlock();
+            layer.MapBlockPosition(id, true);
+            layer.Data.Write(Pattern(512, 7), 0, 512);
+            Assert.Equal(512ul, MiniAllocationLayer.Load(source, 0).BlockSize);
+
+            layer.MoveTo(new MemoryStream(), false, 100);
+            byte[] block = new byte[512];
+            layer.MapBlockPosition(id, true);
+            layer.Data.Read(block, 0, 512);
+            Assert.Equal(Pattern(512, 7), block);
+        }
+
+        [Fact]
         public void CachedStreamReadsAndWritesThroughItsBlocks()
         {
             MemoryStream target = new MemoryStream(Enumerable.Repeat((byte)0xAA, 128).ToArray());
