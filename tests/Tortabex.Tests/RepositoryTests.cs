@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Tortabex.FileSystem.Repository;
 using Tortabex.FileSystem.Repository.Caching;
@@ -222,6 +223,35 @@ namespace Tortabex.Tests
             Assert.Equal(32768, partial.Length);
 
             Assert.Throws<ArgumentOutOfRangeException>(() => new MTMemoryBuffer(0, 1));
+        }
+
+        class CountingBufferItem : MTBufferItem
+        {
+            public static int Disposed;
+            public CountingBufferItem(MTMemoryBuffer owner) : base(16, owner) { }
+            public override void Dispose() { Interlocked.Increment(ref Disposed); base.Dispose(); }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void DisposeFiveTimesThenDrop(MTMemoryBuffer pool)
+        {
+            MTBufferItem item = new CountingBufferItem(pool);
+            for (int i = 0; i < 5; i++)
+            {
+                item.Dispose();
+                Assert.Same(item, pool.AllocateBuffer(false, false, 0));
+            }
+        }
+
+        [Fact]
+        public void ADroppedBufferIsFinalizedOnceHoweverOftenItWasDisposed()
+        {
+            MTMemoryBuffer pool = new MTMemoryBuffer(16, 1);
+            DisposeFiveTimesThenDrop(pool);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.Equal(6, CountingBufferItem.Disposed);
+            GC.KeepAlive(pool);
         }
     }
 }

@@ -60,6 +60,9 @@ namespace System
             // A finalized item whose pool is still alive goes back into the pool and is
             // re-registered, so a buffer dropped without Dispose is still recycled rather than
             // lost.
+            // reregister for finalization here only: a finalized item is no longer registered,
+            // while an item disposed directly still is.
+            GC.ReRegisterForFinalize(this);
             Dispose();
         }
 
@@ -85,9 +88,6 @@ namespace System
             if (!Environment.HasShutdownStarted)
                 if (this.Owner != null && !this.Owner.Finalized)
                 {
-                    // reregister for finalization; the object is going back into the pool and we want to get access later after the pool has been finalized
-                    GC.ReRegisterForFinalize(this);
-
                     // reinsert buffer into pool
                     Owner.ReleaseBuffer(this);
 
