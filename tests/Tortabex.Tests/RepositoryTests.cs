@@ -84,6 +84,30 @@ namespace Tortabex.Tests
                 shrunk.SetLength(20000);
                 Assert.All(ReadAll(shrunk).Skip(length), b => Assert.Equal(0, b));
             }
+
+            // 4000 embedded bytes and one full index block of 511 data blocks, then one more byte
+            KernelStream full = repo.CreateStream();
+            full.Write(new byte[4000 + 511 * 4096], 0, 4000 + 511 * 4096);
+            full.Write(new byte[] { 9 }, 0, 1);
+            Assert.Equal(9, ReadAll(full).Last());
+        }
+
+        [Fact]
+        public void StreamsPastTwoGigabytesReadAndWriteInPlace()
+        {
+            using (FileStream file = new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.DeleteOnClose))
+            {
+                KernelStream s = new DataStreamRepository(file, 0, true, false, null).CreateStream();
+                s.Position = 3L << 30;
+                s.Write(Pattern(100, 8), 0, 100);
+                byte[] buffer = new byte[100];
+                s.Position = 3L << 30;
+                Assert.Equal(100, s.Read(buffer, 0, 100));
+                Assert.Equal(Pattern(100, 8), buffer);
+                s.Position = 0;
+                Assert.Equal(100, s.Read(buffer, 0, 100));
+                Assert.Equal(new byte[100], buffer);
+            }
         }
 
         [Fact]

@@ -567,7 +567,7 @@ namespace Tortabex.FileSystem.Repository.Streams
             // Reads stop at Length; a negative position, a position at or past the end, or a count
             // of zero or less return 0.
             if (count <= 0 || position >= len || position < 0) return 0;
-            count = Math.Min((int)(len - position), count);
+            count = (int)Math.Min(len - position, (long)count);
 
             int avail = 0;
             int bc;
@@ -593,7 +593,7 @@ namespace Tortabex.FileSystem.Repository.Streams
                 int offset_index;
                 MapIndexToList(t2, out index, out offset_index);
                 // Brings position back to an offset inside the first data block to be read.
-                position -= (index * IndexBlockCount * BlockSize) + (offset_index * BlockSize);
+                position -= ((long)index * IndexBlockCount * BlockSize) + (offset_index * BlockSize);
                 KernelStreamObjectIndex tmp = Indexes[index];
                 while (count > 0)
                 {
@@ -660,9 +660,10 @@ namespace Tortabex.FileSystem.Repository.Streams
                 int ti;
                 int to;
                 MapIndexToList(t2, out ti, out to);
-                position -= (ti * IndexBlockCount * BlockSize) + (to * BlockSize);
-                // The first index block is created here if the stream had no data blocks yet.
-                if (Indexes.Count < 1)
+                position -= ((long)ti * IndexBlockCount * BlockSize) + (to * BlockSize);
+                // The index block is created here if the write starts right after the last full
+                // one, or the stream had no data blocks yet.
+                if (Indexes.Count <= ti)
                     DataBlockAdd();
                 KernelStreamObjectIndex tmp = Indexes[ti];
                 ulong id = 0;
