@@ -59,8 +59,8 @@ namespace Tortabex.FileSystem.Repository.Caching
 
         /// <summary>
         /// A hit resets miss and returns that entry. On a miss, last is the slot to reuse, picked
-        /// by preferring an invalid slot, then an unlocked one, then the highest miss count; the
-        /// caller fills it and must set key and valid.
+        /// by preferring an invalid slot, then an unlocked one, then the highest miss count, with
+        /// its miss reset; the caller fills it and must set key and valid.
         /// </summary>
         public virtual bool Get(TKey key, out TCacheItem last, bool lockForUsage = false)
         {
@@ -100,6 +100,8 @@ namespace Tortabex.FileSystem.Repository.Caching
                 throw new CacheFullyLockedException();
             }
             last.lockUsage = lockForUsage;
+            // The reused slot starts its age again, so the block loaded into it is not evicted next.
+            last.miss = 0;
             return false;
         }
     }
