@@ -36,6 +36,12 @@ namespace Tortabex.Tests
         }
 
         [Fact]
+        public void SortPathsByDepth()
+        {
+            Assert.Equal(new[] { "a", "a/b:p", "a/b/c/d" }, DSPathParser.SortPaths(new[] { "a/b/c/d", "a/b:p", "a" }));
+        }
+
+        [Fact]
         public void BuildRelativePath()
         {
             char s = Path.DirectorySeparatorChar;

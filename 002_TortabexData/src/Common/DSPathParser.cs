@@ -635,7 +635,7 @@ namespace Tortabex.Data.Common
             {
                 this.path = path;
 
-                size = path.Split(new [] { '\\', ':' }, StringSplitOptions.RemoveEmptyEntries).Length;
+                size = path.Split(new [] { '/', '\\', ':' }, StringSplitOptions.RemoveEmptyEntries).Length;
             }
 
             public int CompareTo(path_comparable other)
