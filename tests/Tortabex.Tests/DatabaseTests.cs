@@ -223,6 +223,8 @@ namespace Tortabex.Tests
             f.ValueStream.Position = 0;
             Assert.Equal(10, f.ValueStream.Read(read, 0, 100));
             Assert.Equal(new byte[] { data[1], 0 }, new[] { read[1], read[2] });
+            Assert.Equal(0, f.ValueStream.Seek(-20, SeekOrigin.Current));
+            Assert.Equal(data[0], f.ValueStream.ReadByte());
             f.BlobStream.Position = 0;
             Assert.Equal(4000, new BinaryReader(f.BlobStream).Read(read, 0, 4000));
             Assert.Equal(data[3999], read[3999]);

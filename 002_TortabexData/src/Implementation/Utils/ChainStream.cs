@@ -278,9 +278,8 @@ namespace Tortabex.Data.Implementation.Utils
                         throw new NotSupportedException(origin.ToString());
                 }
 
-                // Seek assigns the position directly without the clamp the Position setter
-                // applies, so a negative result is stored as is.
-                return (Chain.Position = offset);
+                // Like the Position setter, a negative result is clamped to zero.
+                return (Chain.Position = Math.Max(0, offset));
             }
         }
 
