@@ -189,6 +189,7 @@ namespace Tortabex.Tests
             RoundTrip(e, typeof(Uri));
             RoundTrip(e, FileAttributes.Hidden | FileAttributes.ReadOnly);
             RoundTrip(e, DayOfWeek.Friday);
+            RoundTrip(e, System.Net.Sockets.SocketError.SocketError);
             RoundTrip(e, Guid.NewGuid());
             RoundTrip(e, new[] { 1, 2, 3 });
             Assert.Equal(7, e["empty"].getValue(7));

@@ -31,7 +31,8 @@ namespace Tortabex.Data.DataFormatProviders.Providers
             }
             if (!Valid) throw new ArgumentException("value is not contained in " + typeof(T).Name);
             
-            BitConvertionHelper.WriteUInt64(m_buf, 0, Convert.ToUInt64(value));
+            // Signed values are stored with their two's complement bits, which FromStream reads back.
+            BitConvertionHelper.WriteUInt64(m_buf, 0, Enum.GetUnderlyingType(typeof(T)) == typeof(ulong) ? Convert.ToUInt64(value) : unchecked((ulong)Convert.ToInt64(value)));
             target.Write(m_buf, 0, m_buf.Length);
         }
 
