@@ -222,6 +222,14 @@ namespace Tortabex.Tests
         }
 
         [Fact]
+        public void TemporaryDatabaseClosesTwice()
+        {
+            TemporaryDatabase t = new TemporaryDatabase();
+            t.Close();
+            t.Close();
+        }
+
+        [Fact]
         public void MergingManagerCopiesTreesAndReportsClashes()
         {
             IDatabase src = TortabexDatabase.Create(), dst = TortabexDatabase.Create();

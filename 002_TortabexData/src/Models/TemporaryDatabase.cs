@@ -10,7 +10,7 @@ namespace Tortabex.Data.Models
 
         private static IEntry GlobalMemoryRepositoryDatabaseRoot { get; set; }
 
-        private object sync = new object();
+        private static object sync = new object();
 
         public TemporaryDatabase()
         {
@@ -39,7 +39,8 @@ namespace Tortabex.Data.Models
         {
             lock (sync)
             {
-                GlobalMemoryRepositoryDatabase.Close();
+                if (GlobalMemoryRepositoryDatabase != null)
+                    GlobalMemoryRepositoryDatabase.Close();
                 GlobalMemoryRepositoryDatabase = null;
                 GlobalMemoryRepositoryDatabaseRoot = null;
             }
