@@ -4,6 +4,8 @@ using System.Globalization;
 using System.IO;
 using Tortabex.Data;
 using Tortabex.Data.Common.Exceptions;
+using Tortabex.Data.Kernel;
+using Tortabex.Data.Kernel.Caching;
 using Xunit;
 
 namespace Tortabex.Tests
@@ -230,6 +232,43 @@ namespace Tortabex.Tests
             Assert.Equal(4000, new BinaryReader(f.BlobStream).Read(read, 0, 4000));
             Assert.Equal(data[3999], read[3999]);
             db.Close();
+        }
+
+        [Fact]
+        public void KernelBlocksAndChains()
+        {
+            BlocksManager blocks = new BlocksManager(new MemoryStream(), false, 64, 64, 2, 2, 0);
+            ChainManager chains = new ChainManager(new BitmapManager(blocks, 64), 2);
+            ulong spare = chains.Chain_Alloc(1), chain = chains.Chain_Alloc(2), oldNext = chains.Stat_Chain_GetNext(chain), newNext;
+            chains.Chain_Release(spare);
+            chains.Repack_Next(chain, out newNext);
+            Assert.True(newNext == spare && chains.Bitmap.Bitmap_IsFreeBlock(oldNext));
+
+            chains.Utils_Chain_WriteString(chain, 54, "straddles", false);
+            Assert.Equal("straddles", chains.Utils_Chain_ReadString(chain, 54));
+            chains.Utils_Chain_WriteString(chain, 130, "beyond", false);
+            Assert.Equal("beyond", chains.Utils_Chain_ReadString(chain, 130));
+
+            blocks.Page_Extend();
+            blocks.Block_Low_Write(64 + 5, new byte[] { 7 }, 0, 1, 0);
+            blocks.Page_Trim();
+            blocks.Page_Extend();
+            byte[] read = new byte[1];
+            blocks.Block_Low_Read(64 + 5, read, 0, 1, 0);
+            Assert.Equal(0, read[0]);
+        }
+
+        [Fact]
+        public void NodesCacheMissSkipsLockedSlots()
+        {
+            NodesCache cache = new NodesCache(3);
+            NodesCacheItem item;
+            cache.CacheItems[0].valid = cache.CacheItems[1].valid = true;
+            cache.CacheItems[1].key = 1;
+            // A slot handed out locked and not yet filled.
+            cache.CacheItems[2].lockUsage = true;
+            Assert.False(cache.Get(5, out item));
+            Assert.Same(cache.CacheItems[1], item);
         }
 
         [Fact]

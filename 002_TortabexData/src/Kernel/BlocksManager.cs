@@ -340,11 +340,19 @@ namespace Tortabex.Data.Kernel
             lock (SyncRoot)
             {
                 // Flushing before shrinking writes back any dirty cached copy of the last page
-                // first. That cached copy stays loaded afterwards.
+                // first. That cached copy is then unloaded and moved behind the loaded pages, so
+                // a page added again later is read from disk.
                 this.DiskFlush();
                 // At least one page is always kept.
                 if (this.Page_Count > 1)
                 {
+                    Cache_MemoryItem trimmed;
+                    if (Cache_Try_GetPage(this.Page_Count - 1, out trimmed))
+                    {
+                        trimmed.Loaded = false;
+                        Cache_LoadedPages.Remove(trimmed);
+                        Cache_LoadedPages.Add(trimmed);
+                    }
                     File.SetLength(ReservedBytes + ((long)this.Page_Count - 1) * (BlockSize * PageSize));
                     pageCount--;
                 }

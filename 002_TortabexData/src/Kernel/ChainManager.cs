@@ -620,10 +620,13 @@ namespace Tortabex.Data.Kernel
             Chain_CheckInvalidBlock(blockStart);
             lock (SyncRoot)
             {
-                if (Chain_Read(blockStart, MiniBuffer, 0, 4, start) < 4)
+                // The count has its own buffer: Chain_Read moves to the next block through
+                // MiniBuffer, which would overwrite a count that straddles two blocks.
+                byte[] lengthBuffer = new byte[4];
+                if (Chain_Read(blockStart, lengthBuffer, 0, 4, start) < 4)
                     throw new ChainStringInvalidDataException("Impossible de lire la chaine à partir du block spécifié");
 
-                uint length = BitConvertionHelper.ReadUInt32(MiniBuffer, 0);
+                uint length = BitConvertionHelper.ReadUInt32(lengthBuffer, 0);
                 if (length < 1)
                     return "";
                 if (length > MaxStringLength)
@@ -658,8 +661,10 @@ namespace Tortabex.Data.Kernel
                 ulong end = start + (ulong)data.Length + 4;
                 ulong blockCount = end / AddresseableBlockSpace + 1;
 
-                BitConvertionHelper.WriteUInt32(MiniBuffer, 0, (uint)data.Length);
-                Chain_Write(blockStart, MiniBuffer, 0, 4, start, true);
+                // Not MiniBuffer, which Chain_Write overwrites when it moves to the next block.
+                byte[] lengthBuffer = new byte[4];
+                BitConvertionHelper.WriteUInt32(lengthBuffer, 0, (uint)data.Length);
+                Chain_Write(blockStart, lengthBuffer, 0, 4, start, true);
                 Chain_Write(blockStart, data, 0, data.Length, start + 4, true);
 
                 if (autoTrim)
@@ -669,8 +674,8 @@ namespace Tortabex.Data.Kernel
 
         /// <summary>
         /// Moves the block after current into the first free block of the same page, copies its
-        /// content and repoints current to it; new_next returns the new id, or 0 at the end of the
-        /// chain.
+        /// content, repoints current to it and frees the old block; new_next returns the new id,
+        /// the old one if no block is free, or 0 at the end of the chain.
         /// </summary>
         public void Repack_Next(ulong current, out ulong new_next)
         {
@@ -682,7 +687,10 @@ namespace Tortabex.Data.Kernel
                 {
                     ulong page = Blocks.Page_GetPageForBlock(new_next);
                     ulong freeBlock = Bitmap.Bitmap_LinearGetRealFirstFreeBlock(0, page);
+                    if (freeBlock == 0)
+                        return;
                     Blocks.Block_Low_Copy(new_next, freeBlock);
+                    Bitmap.Bitmap_SetFreeBlock(new_next, true);
                     new_next = freeBlock;
                     Chain_SetNext(current, new_next);
                 }

@@ -82,7 +82,7 @@ namespace Tortabex.Data.Kernel.Caching
 
                     // The replacement candidate moves to item only if it improves on last:
                     // unlocked beats locked, invalid beats valid, then a higher miss count wins.
-                    if ((last.miss >= item.miss || item.lockUsage) && (!last.valid || item.valid) && (!last.lockUsage || item.lockUsage))
+                    if ((last.miss >= item.miss || item.lockUsage) && (!last.valid || item.valid || item.lockUsage) && (!last.lockUsage || item.lockUsage))
                         continue;
                     index = i;
                     last = item;
