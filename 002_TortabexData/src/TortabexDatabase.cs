@@ -47,8 +47,10 @@ namespace Tortabex.Data
             if (System.IO.File.Exists(fileName) && (!canReplace))
                 throw new IOException(string.Format("Le fichier {0} existe déjà", fileName));
             FileStream file = new FileStream(fileName, FileMode.Create);
-            // The file stream is kept open by the returned database.
-            IDatabase tr = Load(file, false, cacheDirectory);
+            // The file stream is kept open by the returned database, and closed if it fails.
+            IDatabase tr;
+            try { tr = Load(file, false, cacheDirectory); }
+            catch { file.Dispose(); throw; }
             ((Implementation.Database)tr).LastCommitFile = fileName;
             ((Implementation.Database)tr).OwnsSourceStream = true;
             return tr;
@@ -81,7 +83,9 @@ namespace Tortabex.Data
             
             // In read-only mode the file is opened with read access only, so writes to it fail.
             FileStream file = new FileStream (fileName,System.IO.FileMode.Open, readOnly ? FileAccess.Read : FileAccess.ReadWrite);
-            IDatabase tr =  Load(file, readOnly, cacheDirectory);
+            IDatabase tr;
+            try { tr = Load(file, readOnly, cacheDirectory); }
+            catch { file.Dispose(); throw; }
             
             ((Implementation.Database)tr).LastCommitFile = fileName;
             ((Implementation.Database)tr).OwnsSourceStream = true;
