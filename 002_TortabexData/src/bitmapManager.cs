@@ -347,7 +347,8 @@ namespace Tortabex.Data
                 DiskBitmap_Load(pageId);
 
                 byte w_value = 0;
-                for (uint i = 0; i < Blocks.BlockSize; i++)
+                // Same range as the allocator: only the first MaxBlocksPerBitmap/8 bytes.
+                for (uint i = 0; i < MaxBlocksPerBitmap / 8; i++)
                 {
                     w_value = BitmapBuffer[i];
 

@@ -95,7 +95,7 @@ namespace Tortabex.Data.DataFormatProviders
 				if(ProvidersRegistry.ContainsKey(type)) return true;
 				// A per-instance manager also reports types known to the shared system manager,
 				// but the system manager checks only its own registry.
-				return this != DataFormatsManager.SystemManager && DataFormatsManager.SystemManager.ProvidersRegistry.ContainsKey(type);
+				return this != DataFormatsManager.SystemManager && DataFormatsManager.SystemManager.IsTypeRegistered(type);
 			}
 		}
 		/// <summary>

@@ -610,7 +610,7 @@ namespace Tortabex.Data.Kernel
                 // A second Close does nothing. The cache list is set to null here, so after Close
                 // every block access fails.
                 if (File == null) return;
-                if (flush)
+                if (flush && !ReadOnly)
                 {
                     DiskFlush();
                 }
