@@ -29,7 +29,7 @@ namespace PreviewSilverlight
                 System.Windows.Browser.HtmlElement field = HtmlPage.Document.GetElementById("XamlText");
                 // Null when the hosting page has no element with id XamlText or its value is not a
                 // string; the catch below absorbs the failure.
-                string xamlText = ((ScriptObject)field).GetProperty("value") as String;
+                string xamlText = field.GetProperty("value") as String;
 
                 // Any parse or creation error is written to the debug output only, leaving the
                 // previous content in place.
