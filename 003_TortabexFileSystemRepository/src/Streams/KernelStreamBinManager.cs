@@ -35,23 +35,23 @@ namespace Tortabex.FileSystem.Repository.Streams
         /// </summary>
         private ulong Bin_GetNext(KernelStreamObject stream)
         {
-            return BitConvertionHelper.ReadUInt64(stream.physical_block, 24);
+            return BitConvertionHelper.ReadUInt64(stream.physical_block, KernelStreamObject.offset_nextbin);
         }
         private void Bin_SetNext(KernelStreamObject stream, ulong value)
         {
-            BitConvertionHelper.WriteUInt64(stream.physical_block, 24, value);
+            BitConvertionHelper.WriteUInt64(stream.physical_block, KernelStreamObject.offset_nextbin, value);
             stream.Modified = true;
         }
         private ulong Bin_GetNext(ulong streamId)
         {
-            AllocationLayer.Data.Position = AllocationLayer.MapBlockPosition(streamId, false) + 24;
+            AllocationLayer.Data.Position = AllocationLayer.MapBlockPosition(streamId, false) + KernelStreamObject.offset_nextbin;
             AllocationLayer.Data.Read(mini_buffer, 0, 8);
             return BitConvertionHelper.ReadUInt64(mini_buffer, 0);
         }
         private void Bin_SetNext(ulong streamId, ulong value)
         {
             BitConvertionHelper.WriteUInt64(mini_buffer, 0, value);
-            AllocationLayer.Data.Position = AllocationLayer.MapBlockPosition(streamId, false) + 24;
+            AllocationLayer.Data.Position = AllocationLayer.MapBlockPosition(streamId, false) + KernelStreamObject.offset_nextbin;
             AllocationLayer.Data.Write(mini_buffer, 0, 8);
         }
 

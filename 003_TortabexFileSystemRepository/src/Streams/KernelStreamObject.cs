@@ -252,7 +252,7 @@ namespace Tortabex.FileSystem.Repository.Streams
             // only at Save, so edits to it are not written until then.
             Buffer.BlockCopy(physical_block, offset_userreserved, user_reserved_space, 0, length_userreserved);
             // Load index table : entries of indexes
-            ulong _next = BitConvertionHelper.ReadUInt64(physical_block, 0);
+            ulong _next = BitConvertionHelper.ReadUInt64(physical_block, offset_next);
             ulong _blockcount = DataBlockCount;
             
             // Si l'objet est vide, il faut sauter cette étape.
