@@ -42,8 +42,6 @@ namespace Tortabex.FileSystem.Repository
 
             public void Write(Stream strm, long basePosition)
             {
-                byte[] tb = ChainHeader;
-                int to = 0;
                 ulong[] tmp = new ulong[7];
                 tmp[0]=MagicIdentifier;
                 tmp[1]=VersionIdentifier;
@@ -52,7 +50,7 @@ namespace Tortabex.FileSystem.Repository
                 tmp[4]=VoidLength;
                 tmp[5]=FreeChainFirstId;
                 tmp[6]=FreeChainLastId;
-                BitConvertionHelper.WriteUInt64Array(tb,to,tmp);
+                BitConvertionHelper.WriteUInt64Array(ChainHeader,0,tmp);
                 strm.Position = basePosition;
                 strm.Write(ChainHeader, 0, ChainHeader.Length);
                 strm.Write(ReservedHeader, 0, ReservedHeader.Length);

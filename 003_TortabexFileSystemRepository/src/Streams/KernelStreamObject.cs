@@ -666,7 +666,6 @@ namespace Tortabex.FileSystem.Repository.Streams
                 if (Indexes.Count <= ti)
                     DataBlockAdd();
                 KernelStreamObjectIndex tmp = Indexes[ti];
-                ulong id = 0;
                 while (count > 0)
                 {
                     for (int i = to; i < IndexBlockCount && count > 0; i++)
@@ -677,7 +676,6 @@ namespace Tortabex.FileSystem.Repository.Streams
                         {
                             DataBlockAdd();
                         }
-                        id = tmp.GetULong(i + 1);
                         bc = (int)Math.Min((long)count, BlockSize - position);
                         AllocationLayer.Data.Position = AllocationLayer.MapBlockPosition(tmp.GetULong(i + 1), false) + position;
                         AllocationLayer.Data.Write(buffer, offset, bc);
