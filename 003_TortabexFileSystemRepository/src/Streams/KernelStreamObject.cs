@@ -588,10 +588,10 @@ namespace Tortabex.FileSystem.Repository.Streams
             position = Math.Max(position - (long)EmbeddedDataCount, 0);
             if (count > 0)
             {
-                ulong t2 = (ulong)(position / (long)BlockSize);
+                ulong dataBlockIndex = (ulong)(position / (long)BlockSize);
                 int index;
                 int offset_index;
-                MapIndexToList(t2, out index, out offset_index);
+                MapIndexToList(dataBlockIndex, out index, out offset_index);
                 // Brings position back to an offset inside the first data block to be read.
                 position -= ((long)index * IndexBlockCount * BlockSize) + (offset_index * BlockSize);
                 KernelStreamObjectIndex tmp = Indexes[index];
@@ -656,23 +656,23 @@ namespace Tortabex.FileSystem.Repository.Streams
             position = Math.Max(position - (long)EmbeddedDataCount, 0);
             if (count > 0)
             {
-                ulong t2 = (ulong)(position / (long)BlockSize);
-                int ti;
-                int to;
-                MapIndexToList(t2, out ti, out to);
-                position -= ((long)ti * IndexBlockCount * BlockSize) + (to * BlockSize);
+                ulong dataBlockIndex = (ulong)(position / (long)BlockSize);
+                int index;
+                int offset_index;
+                MapIndexToList(dataBlockIndex, out index, out offset_index);
+                position -= ((long)index * IndexBlockCount * BlockSize) + (offset_index * BlockSize);
                 // The index block is created here if the write starts right after the last full
                 // one, or the stream had no data blocks yet.
-                if (Indexes.Count <= ti)
+                if (Indexes.Count <= index)
                     DataBlockAdd();
-                KernelStreamObjectIndex tmp = Indexes[ti];
+                KernelStreamObjectIndex tmp = Indexes[index];
                 while (count > 0)
                 {
-                    for (int i = to; i < IndexBlockCount && count > 0; i++)
+                    for (int i = offset_index; i < IndexBlockCount && count > 0; i++)
                     {
-                        // t2 is the absolute data block number; blocks are added on demand as the
-                        // write crosses the end.
-                        if (t2 >= DataBlockCount)
+                        // dataBlockIndex is the absolute data block number; blocks are added on demand
+                        // as the write crosses the end.
+                        if (dataBlockIndex >= DataBlockCount)
                         {
                             DataBlockAdd();
                         }
@@ -682,17 +682,17 @@ namespace Tortabex.FileSystem.Repository.Streams
                         count -= bc;
                         offset += bc;
                         position = 0;
-                        t2++;
+                        dataBlockIndex++;
                     }
-                    ti++;
-                    to = 0;
+                    index++;
+                    offset_index = 0;
                     if (count > 0)
                     {
                         // Moving past the last index block adds one data block, which also adds
                         // the next index block.
-                        if (ti >= Indexes.Count)
+                        if (index >= Indexes.Count)
                             DataBlockAdd();
-                        tmp = Indexes[ti];
+                        tmp = Indexes[index];
                     }
                 }
             }
