@@ -128,12 +128,12 @@ namespace Synergist.WordToXamlLibrary
 			}
 
 			string[] segtypes = new string[] { "nf", "ns", "ae", "al", "at", "ar", "wa", "wr", "qx", "qy", "qb", "m", "l", "c", "x", "e", "t", "r", "v", };
-			string step1 = vmlPath.Replace('@', ' ');
+			string spacedPath = vmlPath.Replace('@', ' ');
 			// A space before each segment name lets the split below separate commands from their
 			// coordinates; two-letter names come first in the list, so "qx" is not split apart.
-			step1 = Regex.Replace(step1, string.Join("|", segtypes), " $0");
+			spacedPath = Regex.Replace(spacedPath, string.Join("|", segtypes), " $0");
 
-			string[] args = step1.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			string[] args = spacedPath.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
 			StringBuilder sb = new StringBuilder();
 			for (int i = 0; i < args.Length; i++)
