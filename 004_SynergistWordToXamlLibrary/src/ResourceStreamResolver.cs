@@ -32,8 +32,7 @@ namespace Synergist.WordToXamlLibrary
 			string filename = Path.GetFileName(absoluteUri.ToString());
 
 			string selector = nameSpace + "." + filename;
-			Stream entity = type.Assembly.GetManifestResourceStream(selector);
-			return entity;
+			return type.Assembly.GetManifestResourceStream(selector);
 		}
 	}
 }

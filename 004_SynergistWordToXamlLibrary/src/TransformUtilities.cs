@@ -20,9 +20,7 @@ namespace Synergist.WordToXamlLibrary
 
 			// Every brace gets the "{}" prefix, so "{x}" becomes "{}{x}" and is not read as a
 			// markup extension.
-			string result = input.Replace("{", "{}{");
-
-			return result;
+			return input.Replace("{", "{}{");
 		}
 
 		public double GetLength(string offset)
