@@ -484,7 +484,7 @@ namespace Tortabex.Data.Kernel
                     long fullPosition;
                     fullPosition = Page_GetDiskPosition(pageIndex);
                     fullPosition += (long)inPage * BlockSize + (long)start;
-                    File.Position = this.ReservedBytes + (long)fullPosition;
+                    File.Position = this.ReservedBytes + fullPosition;
                     File.Read(buffer, offset, count);
                 }
                 else
@@ -529,7 +529,7 @@ namespace Tortabex.Data.Kernel
                     long fullPosition;
                     fullPosition = Page_GetDiskPosition(pageIndex);
                     fullPosition += (long)inPage * BlockSize + (long)start;
-                    File.Position = this.ReservedBytes + (long)fullPosition;
+                    File.Position = this.ReservedBytes + fullPosition;
                     File.Write(buffer, offset, count);
                 }
                 else
@@ -594,7 +594,7 @@ namespace Tortabex.Data.Kernel
 
         public void Block_Low_Clear(ulong blockId, ushort start, ushort count)
         {
-            Block_Low_Write(blockId, EmptyBytesBuffer, 0, count, (ushort)start);
+            Block_Low_Write(blockId, EmptyBytesBuffer, 0, count, start);
         }
 
         public ulong Block_Low_Count { get { return this.Page_Count * this.PageSize; } }

@@ -29,7 +29,7 @@ namespace Tortabex.Data.Kernel
             AddresseableBlockSpace = (ushort)(Blocks.BlockSize - 8);
             // Scratch buffer of one whole block, used to rewrite the next pointer. It is shared,
             // so it may only be touched while SyncRoot is held.
-            MiniBuffer = new byte[(int)Blocks.BlockSize];
+            MiniBuffer = new byte[Blocks.BlockSize];
             // Copy and stream buffer; its length caps each chunk moved in Chain_Copy and the
             // stream helpers.
             UtilsBuffer = new byte[Blocks.BlockSize * utilsBlocksSize];

@@ -23,7 +23,7 @@ namespace Tortabex.Data.Kernel
          // block manager get the same object.
          SyncRoot = syncRoot != null ? syncRoot : new object();
 
-         this.@Disk = new Tortabex.FileSystem.Repository.DataStreamRepository(dataStream, reservedBytes, !readOnly, readOnly, signalingThread, SyncRoot);
+         this.Disk = new Tortabex.FileSystem.Repository.DataStreamRepository(dataStream, reservedBytes, !readOnly, readOnly, signalingThread, SyncRoot);
          ulong m_headerBlockNumber;
          // A zero root block in the user header means a new store: its header stream is created
          // and recorded before being opened.
@@ -40,7 +40,7 @@ namespace Tortabex.Data.Kernel
 
          // The managers are stacked in order: blocks on the header stream, then the bitmap, chains
          // and nodes, each built on the previous one.
-         this.Objects_Blocks = new BlocksManager(mainstream, readOnly, (ushort)(objectBlockSize), (ushort)(objectPageSize), (ushort)(objectCacheSize), 2, 0, SyncRoot);
+         this.Objects_Blocks = new BlocksManager(mainstream, readOnly, objectBlockSize, objectPageSize, objectCacheSize, 2, 0, SyncRoot);
 
          Objects_Bitmap = new BitmapManager(this.Objects_Blocks, objectPageSize);
 
