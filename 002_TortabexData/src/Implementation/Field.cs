@@ -96,7 +96,6 @@ namespace Tortabex.Data.Implementation
 			// stream state is reused rather than rebuilt.
 			if (KernelField.Handle.InternalStream == null)
 			{
-				ulong chain = Nodes.Node_GetDataChain(NodeId);
 				var datachain = Nodes.Node_GetDataChain(NodeId);
 
 				// Chain id 0 means no data chain has been allocated for this node yet.
@@ -161,8 +160,6 @@ namespace Tortabex.Data.Implementation
 
 			if (KernelField.Handle.BlobStream == null)
 			{
-				ulong chain = Nodes.Node_GetBlobChain(NodeId);
-
 				var datachain = Nodes.Node_GetBlobChain(NodeId);
 
 				if (datachain == 0)
@@ -298,7 +295,6 @@ namespace Tortabex.Data.Implementation
 						return blobStream.Length;
 					else if (KernelField.Handle.BlobStream == null)
 					{
-						ulong chain = Nodes.Node_GetBlobChain(NodeId);
 						var datachain = Nodes.Node_GetBlobChain(NodeId);
 						if (datachain == 0)
 						{

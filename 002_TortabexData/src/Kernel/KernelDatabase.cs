@@ -24,7 +24,6 @@ namespace Tortabex.Data.Kernel
          SyncRoot = syncRoot != null ? syncRoot : new object();
 
          this.Disk = new Tortabex.FileSystem.Repository.DataStreamRepository(dataStream, reservedBytes, !readOnly, readOnly, signalingThread, SyncRoot);
-         ulong m_headerBlockNumber;
          // A zero root block in the user header means a new store: its header stream is created
          // and recorded before being opened.
          if (Disk_RootBlock == 0)
@@ -34,9 +33,8 @@ namespace Tortabex.Data.Kernel
             // Only the Id is kept; the stream is opened again below through the common path.
             retval.Close();
          }
-         m_headerBlockNumber = Disk_RootBlock;
 
-         var mainstream = this.Disk.OpenStream(m_headerBlockNumber, false);
+         var mainstream = this.Disk.OpenStream(Disk_RootBlock, false);
 
          // The managers are stacked in order: blocks on the header stream, then the bitmap, chains
          // and nodes, each built on the previous one.

@@ -35,7 +35,6 @@ namespace Tortabex.Data.Implementation.Repositories
                     if (ParentDatabase.Cached_IsChildOf(field.Value.Item,parent)) { 
                         field.Value.Item.Deleted = true;
                         KernelStreamReference stream = field.Value.Item.InternalStream;
-                        FileSystem.Repository.Streams.DeletableStream blob = field.Value.Item.BlobStream;
                         // The internal stream is flagged as deleted too, so readers holding the
                         // reference see the deletion.
                         if (stream != null) stream.Deleted = true;
