@@ -152,7 +152,7 @@ namespace Tortabex.Data
                 if (!(w_result < Blocks.Page_Count)) return 0;
 
                 ulong w_nextMap = 0;
-                ulong w_firstPage = 0;
+                ulong w_previousMap = 0;
                 bool w_exigePageClear = true;
 
                 while (true)
@@ -177,14 +177,14 @@ namespace Tortabex.Data
                     // is required.
                     if (w_result != 0 || exigePageClear)
                     {
-                        w_firstPage = BitConvertionHelper.ReadUInt64(PageMapBuffer, 1);
+                        w_previousMap = BitConvertionHelper.ReadUInt64(PageMapBuffer, 1);
                         w_nextMap = BitConvertionHelper.ReadUInt64(PageMapBuffer, 9);
 
                         PageMap_DeclareAsFull(w_result);
 
                         // A page linked only to itself ends the chain, and the search then fails
                         // with 0.
-                        if (w_nextMap == w_result && w_firstPage == w_result)
+                        if (w_nextMap == w_result && w_previousMap == w_result)
                         {
                             return 0;
                         }
@@ -200,10 +200,10 @@ namespace Tortabex.Data
                         }
                         else
                         {
-                            w_firstPage = BitConvertionHelper.ReadUInt64(PageMapBuffer, 1);
+                            w_previousMap = BitConvertionHelper.ReadUInt64(PageMapBuffer, 1);
                             w_nextMap = BitConvertionHelper.ReadUInt64(PageMapBuffer, 9);
 
-                            if (w_nextMap == w_result && w_firstPage == w_result)
+                            if (w_nextMap == w_result && w_previousMap == w_result)
                             {
                                 return 0;
                             }
@@ -235,8 +235,8 @@ namespace Tortabex.Data
                     // the chain, so relinking it would create a cycle.
                     if (PageMapBuffer[0] == 0)
                     {
-                        ulong w_page1 = BitConvertionHelper.ReadUInt64(PageMapBuffer, 1);
-                        Blocks.Block_Low_Read(w_page1 * Blocks.PageSize + 1, PageMapBuffer, 0, Blocks.BlockSize, 0);
+                        ulong w_previousMap = BitConvertionHelper.ReadUInt64(PageMapBuffer, 1);
+                        Blocks.Block_Low_Read(w_previousMap * Blocks.PageSize + 1, PageMapBuffer, 0, Blocks.BlockSize, 0);
                         if (BitConvertionHelper.ReadUInt64(PageMapBuffer, 9) == pageId)
                         {
                             return false;
@@ -303,19 +303,19 @@ namespace Tortabex.Data
                     if (PresumedFirstFreePage == pageId) PresumedFirstFreePage += 1;
                     PageMapBuffer[0] = 1;
 
-                    ulong w_page1 = BitConvertionHelper.ReadUInt64(PageMapBuffer, 1);
+                    ulong w_previousMap = BitConvertionHelper.ReadUInt64(PageMapBuffer, 1);
                     ulong w_nextMap = BitConvertionHelper.ReadUInt64(PageMapBuffer, 9);
 
                     Blocks.Block_Low_Write(pageId * Blocks.PageSize + 1, PageMapBuffer, 0, Blocks.BlockSize, 0);
 
                     if (pageId != 0)
                     {
-                        Blocks.Block_Low_Read(w_page1 * Blocks.PageSize + 1, PageMapBuffer, 0, Blocks.BlockSize, 0);
+                        Blocks.Block_Low_Read(w_previousMap * Blocks.PageSize + 1, PageMapBuffer, 0, Blocks.BlockSize, 0);
                         BitConvertionHelper.WriteUInt64(PageMapBuffer, 9, w_nextMap);
-                        Blocks.Block_Low_Write(w_page1 * Blocks.PageSize + 1, PageMapBuffer, 0, Blocks.BlockSize, 0);
+                        Blocks.Block_Low_Write(w_previousMap * Blocks.PageSize + 1, PageMapBuffer, 0, Blocks.BlockSize, 0);
 
                         Blocks.Block_Low_Read(w_nextMap * Blocks.PageSize + 1, PageMapBuffer, 0, Blocks.BlockSize, 0);
-                        BitConvertionHelper.WriteUInt64(PageMapBuffer, 1, w_page1);
+                        BitConvertionHelper.WriteUInt64(PageMapBuffer, 1, w_previousMap);
                         Blocks.Block_Low_Write(w_nextMap * Blocks.PageSize + 1, PageMapBuffer, 0, Blocks.BlockSize, 0);
                     }
 
