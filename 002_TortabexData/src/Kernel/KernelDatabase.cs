@@ -28,10 +28,10 @@ namespace Tortabex.Data.Kernel
          // and recorded before being opened.
          if (Disk_RootBlock == 0)
          {
-            var retval = this.Disk.CreateStream(false);
-            Disk_RootBlock = retval.Id;
+            var headerStream = this.Disk.CreateStream(false);
+            Disk_RootBlock = headerStream.Id;
             // Only the Id is kept; the stream is opened again below through the common path.
-            retval.Close();
+            headerStream.Close();
          }
 
          var mainstream = this.Disk.OpenStream(Disk_RootBlock, false);
