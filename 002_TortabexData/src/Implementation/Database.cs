@@ -253,9 +253,9 @@ namespace Tortabex.Data.Implementation
                         diskBlockSize = 4 * 1024,
                         diskPageSize = 256,
 
-                        kernelHeaderBlock = 4,
+                        kernelHeaderBlock = KernelDatabase.kernel_Header_Block,
                         objectBlockSize = 64,
-                        objectHeaderBlock = 4,
+                        objectHeaderBlock = KernelDatabase.kernel_ObjectsHeader_Block,
                         objectPageSize = 64,
 
                         stringEncoding = (byte)DataStringEncoding.Unicode,
