@@ -423,7 +423,7 @@ namespace Tortabex.Data.Kernel
             this.AlwaysFlush = false;
             // Sharing a sync object lets callers lock several managers, or this manager and their
             // own state, as one unit.
-            this.SyncRoot = syncObject == null ? new object() {} : syncObject;
+            this.SyncRoot = syncObject == null ? new object() : syncObject;
             if (reservedBytes < 0) throw new ArgumentOutOfRangeException("reservedBytes < 0");
             this.ReservedBytes = reservedBytes;
             this.ReadOnly = readOnly;

@@ -9,7 +9,6 @@ namespace Tortabex.Data.Implementation.Repositories
 
         public FileSystem.Repository.Logic.RefCountedRepository<ulong, Data.Implementation.Handles.KernelEntry, KernelEntryReference>.ItemReference Item { get { return itemReference; }private set { itemReference = value; } }
 #pragma warning restore
-#pragma warning restore
 
 #pragma warning disable
         Implementation.Handles.KernelEntry handle;
