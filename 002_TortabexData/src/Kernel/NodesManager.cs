@@ -259,9 +259,7 @@ namespace Tortabex.Data.Kernel
 		{
 			lock (this.SyncRoot)
 			{
-				ulong chain = this.Chains.Chain_Alloc(this.DefaultBlocksAllocationCount);
-
-				ulong nodeId = chain;
+				ulong nodeId = this.Chains.Chain_Alloc(this.DefaultBlocksAllocationCount);
 
 				NodesCacheItem cache = null;
 				// The slot for a fresh chain must not already be valid for that id; a hit means

@@ -10,9 +10,7 @@ namespace Tortabex.Data.Kernel.Caching
         }
         protected override NodesCacheItem CreateCacheItem()
         {
-            NodesCacheItem tr = new NodesCacheItem();
-            
-            return tr;
+            return new NodesCacheItem();
         }
     }
     /// <summary>
