@@ -70,7 +70,7 @@ namespace Tortabex.Data.Models
                     if ((!UsesCache) || (!Cache.TryGetValue(key, out item)))
                     {
                         item = ObjectForKey(key, MapEntryForKey(key, canCreate));
-                        ((DeletableKeyObject)(object)item).OnBeforeDelete += delegate(object s, EventArgs e) { lock (sync) { if (UsesCache) Cache.Remove(key); } };
+                        item.OnBeforeDelete += delegate(object s, EventArgs e) { lock (sync) { if (UsesCache) Cache.Remove(key); } };
                         if (UsesCache)
                             Cache[key] = item;
                     }
@@ -93,7 +93,7 @@ namespace Tortabex.Data.Models
                     if (TryMapEntryForKey(key, out e))
                     {
                         item = ObjectForKey(key, e);
-                        ((DeletableKeyObject)(object)item).OnBeforeDelete += delegate(object s, EventArgs eb) { lock (sync) { if (UsesCache) Cache.Remove(key); } };
+                        item.OnBeforeDelete += delegate(object s, EventArgs eb) { lock (sync) { if (UsesCache) Cache.Remove(key); } };
                         if (UsesCache)
                             Cache[key] = item;
                         return true;

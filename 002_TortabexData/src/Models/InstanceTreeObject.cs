@@ -17,7 +17,7 @@ namespace Tortabex.Data.Models
         /// </summary>
         public override void Delete()
         {
-            ((InstanceTreeManager<T>)(object)Container).ObjectInstanceDelete(Id);
+            ((InstanceTreeManager<T>)Container).ObjectInstanceDelete(Id);
             base.Delete();
             Id = Guid.Empty;
         }
@@ -39,6 +39,6 @@ namespace Tortabex.Data.Models
         /// Setting a value keeps the local copy and pushes the change to the container under this
         /// instance's Id.
         /// </summary>
-        public virtual T Value { get { return InternalValue; }set { InternalValue = value;((InstanceTreeManager<T>)(object)Container).UpdateValue(Id, value); } }
+        public virtual T Value { get { return InternalValue; }set { InternalValue = value;((InstanceTreeManager<T>)Container).UpdateValue(Id, value); } }
     }
 }
