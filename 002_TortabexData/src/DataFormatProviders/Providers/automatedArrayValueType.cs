@@ -46,15 +46,15 @@ namespace Tortabex.Data.DataFormatProviders.Providers
         /// row-major order, with the last index varying fastest.
         /// </summary>
         public object FromStream(IDatabase caller, System.IO.Stream Source) {
-            int ridim_c = ReadInt32(Source);
+            int rank = ReadInt32(Source);
             // A rank below 1, including a short header that reads as 0, gives default(T), which is
             // null for arrays.
-            if (ridim_c < 1) return default(T);
-            if (ridim_c != dimensions) throw new InvalidDataException(string.Format("Flux invalide. Rang lu : {0}, attendu : {1}", ridim_c, dimensions));
-            object[] dim_args = new object[ridim_c];
-            int[] dimensions_count = new int[ridim_c];
-            Type[] contr_args = new Type[ridim_c];
-            for (int i = 0; i < ridim_c; i++) {
+            if (rank < 1) return default(T);
+            if (rank != dimensions) throw new InvalidDataException(string.Format("Flux invalide. Rang lu : {0}, attendu : {1}", rank, dimensions));
+            object[] dim_args = new object[rank];
+            int[] dimensions_count = new int[rank];
+            Type[] contr_args = new Type[rank];
+            for (int i = 0; i < rank; i++) {
                 contr_args[i] = typeof(int);
                 int count = ReadInt32(Source);
                 if (count < 0) throw new InvalidDataException(string.Format("Flux invalide. Taille de dimension : {0}", count));
@@ -66,7 +66,7 @@ namespace Tortabex.Data.DataFormatProviders.Providers
             if (Source.CanSeek) {
                 long remaining = Source.Length - Source.Position;
                 long total = 1;
-                for (int i = 0; i < ridim_c; i++) {
+                for (int i = 0; i < rank; i++) {
                     if (dimensions_count[i] != 0 && total > remaining / dimensions_count[i])
                         throw new InvalidDataException("Flux invalide. Le nombre d'éléments dépasse la taille du flux");
                     total *= dimensions_count[i];
@@ -74,7 +74,7 @@ namespace Tortabex.Data.DataFormatProviders.Providers
             }
 			// Resolution des arguments du constructeur
 			Array result = (Array)genericType.GetConstructor(contr_args).Invoke(dim_args);
-			int[] indices = new int[ridim_c];
+			int[] indices = new int[rank];
 			LoadArray(caller, Source, 0, dimensions_count, indices, result);
             return (T)(object)result;
         }
@@ -103,14 +103,14 @@ namespace Tortabex.Data.DataFormatProviders.Providers
         public void ToStream(IDatabase caller, System.IO.Stream Target, object v) {
             T val = (T)v;
             Array value = (Array)(object)val;
-			int ridim_c = value.Rank;
-            WriteInt32(Target, ridim_c);
+			int rank = value.Rank;
+            WriteInt32(Target, rank);
             // Enregistrer la taille des dimensions
-            int[] dims = new int[ridim_c];
-            for (int i = 0; i < ridim_c; i++) {
+            int[] dims = new int[rank];
+            for (int i = 0; i < rank; i++) {
                 WriteInt32(Target, dims[i] = value.GetLength(i));
             }
-			SaveArray(caller, Target, 0, dims, new int[ridim_c], value);
+			SaveArray(caller, Target, 0, dims, new int[rank], value);
         }
 
     
