@@ -6,10 +6,10 @@ namespace Tortabex.Data.Models
 {
     public class InstanceTreeObject<T> : TreeObject<InstanceTreeObject<T>>.TreeItemObject
     {
-        public InstanceTreeObject(InstanceTreeManager<T> container, IEntry key, Guid __id, T __value) : base(container, key)
+        public InstanceTreeObject(InstanceTreeManager<T> container, IEntry key, Guid id, T value) : base(container, key)
         {
-            Id = __id;
-            InternalValue = __value;
+            Id = id;
+            InternalValue = value;
         }
         /// <summary>
         /// The container drops the instance by its Id before the base deletion, and the Id is
