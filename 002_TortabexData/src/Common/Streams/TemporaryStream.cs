@@ -58,16 +58,14 @@ namespace Tortabex.Data.Common.Streams
         public static TemporaryStream Create(bool exclusive_access,string cacheDirectory)
         {
             if (string.IsNullOrEmpty(cacheDirectory)) cacheDirectory = CacheDirectoryName;
-            string tmpdata = cacheDirectory;
             // The lock keeps two callers in this process from choosing the same free file name
             // before either creates it.
             lock (globalLock)
             {
-                string tmp = GenerateTempFileName(tmpdata);
+                string tmp = GenerateTempFileName(cacheDirectory);
                 if (!Directory.Exists(Path.GetDirectoryName(tmp)))
                     Directory.CreateDirectory(Path.GetDirectoryName(tmp));
-                TemporaryStream stm = new TemporaryStream(tmp, exclusive_access);
-                return stm;
+                return new TemporaryStream(tmp, exclusive_access);
             }
         }
         public static string CacheDirectoryName
