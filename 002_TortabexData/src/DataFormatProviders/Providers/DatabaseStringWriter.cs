@@ -37,7 +37,7 @@ namespace Tortabex.Data.DataFormatProviders.Providers
             if (target == null) throw new ArgumentNullException("target");
 
             Encoding enc = MapEncoding(encoding);
-            byte[] buf = new byte[1 + 4];
+            byte[] buf = new byte[DatabaseStringHeaderSize];
             byte[] b0 = enc.GetBytes(value);
             buf[0] = (byte)encoding;
             BitConvertionHelper.WriteInt32(buf, 1, b0.Length);
@@ -51,7 +51,7 @@ namespace Tortabex.Data.DataFormatProviders.Providers
         /// </summary>
         public static string ReadStringAttributed(Stream source, long maxLength = 32768)
         {
-            byte[] buf = new byte[1 + 4];
+            byte[] buf = new byte[DatabaseStringHeaderSize];
             if (source.Read(buf, 0, buf.Length) < buf.Length) return string.Empty;
             DataStringEncoding de = (DataStringEncoding)buf[0];
             int l = BitConvertionHelper.ReadInt32(buf, 1);
