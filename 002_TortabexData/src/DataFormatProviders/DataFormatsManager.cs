@@ -148,8 +148,7 @@ namespace Tortabex.Data.DataFormatProviders
 				return ProvidersRegistry[type] 
                     = (IDataFormatProvider)tr.GetConstructor(new Type[] { typeof(DataFormatsManager) }).Invoke(new object[] { this });	
 			}
-			return null
-				;
+			return null;
 		}
         private static IDataFormatProvider GenerateGenericProvider(Type type, Type baseType)
 		{
